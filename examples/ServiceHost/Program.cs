@@ -1,0 +1,47 @@
+// Example of the suite's service host, which is not part of this repository: it publishes the
+// remoting components on a TCP channel bound to 127.0.0.1, calls their Init, and calls their
+// UnInit once standard input closes.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Tcp;
+
+using ML.Remoting;
+
+namespace ServiceHost
+{
+	class Program
+	{
+		static int Main(string[] args)
+		{
+			Hashtable props = new Hashtable();
+			props["port"] = int.Parse(ConfigurationManager.AppSettings["RemotingPort"]);
+			props["bindTo"] = "127.0.0.1";
+			BinaryServerFormatterSinkProvider formatter = new BinaryServerFormatterSinkProvider();
+			formatter.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
+			ChannelServices.RegisterChannel(new TcpChannel(props, null, formatter), false);
+
+			string configDir = ConfigurationManager.AppSettings["ProductPath"];
+			Dictionary<string, IRemotingComponent> components = new Dictionary<string, IRemotingComponent>();
+			components["Configuration"] = (IRemotingComponent)SelraNix.ML.MECS.Configuration.CreateInstance();
+
+			foreach (KeyValuePair<string, IRemotingComponent> component in components)
+			{
+				RemotingServices.Marshal((MarshalByRefObject)component.Value, component.Key);
+				Console.WriteLine("{0}: Init {1}", component.Key, component.Value.Init(configDir) ? "succeeded" : "failed");
+			}
+
+			Console.WriteLine("Listening on tcp://127.0.0.1:{0}/; close standard input to stop.", props["port"]);
+			while (Console.ReadLine() != null)
+			{
+			}
+
+			foreach (KeyValuePair<string, IRemotingComponent> component in components)
+				component.Value.UnInit();
+			return 0;
+		}
+	}
+}
