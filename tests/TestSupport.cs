@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Security;
+using System.Text;
 using Mono.Data.Sqlite;
 
 namespace Tests
@@ -34,6 +36,29 @@ namespace Tests
 				cmd.CommandText = sql;
 				cmd.ExecuteNonQuery();
 			}
+		}
+
+		/// <summary>
+		/// A new application domain whose configuration file holds the settings (key, value, ...), as the
+		/// host's App.config would; the components' singletons and settings stay in it.
+		/// </summary>
+		public static AppDomain NewDomain(string folder, params string[] settings)
+		{
+			StringBuilder xml = new StringBuilder("<?xml version=\"1.0\"?><configuration><appSettings>");
+			for (int i = 0; i < settings.Length; i += 2)
+				xml.AppendFormat("<add key=\"{0}\" value=\"{1}\"/>", settings[i], SecurityElement.Escape(settings[i + 1]));
+			xml.Append("</appSettings></configuration>");
+			string config = Path.Combine(folder, "app.config");
+			File.WriteAllText(config, xml.ToString());
+			AppDomainSetup setup = new AppDomainSetup();
+			setup.ApplicationBase = AppDomain.CurrentDomain.BaseDirectory;
+			setup.ConfigurationFile = config;
+			return AppDomain.CreateDomain(Path.GetFileName(folder), null, setup);
+		}
+
+		public static T Create<T>(AppDomain domain)
+		{
+			return (T)domain.CreateInstanceAndUnwrap(typeof(T).Assembly.FullName, typeof(T).FullName);
 		}
 
 		public static string RepoRoot
