@@ -1,0 +1,18 @@
+#!/usr/bin/env bash
+# Starts the example host on a fresh data folder (default examples/run): the configuration database made
+# from the shipped schema, registrykey.ini and the registry values the components read. Close standard
+# input (Ctrl-D) to stop it.
+set -euo pipefail
+root=$(cd "$(dirname "$0")/.." && pwd)
+run=${1:-$root/examples/run}
+mkdir -p "$run"
+dotnet build -v q "$root/examples/ServiceHost/ServiceHost.csproj" >/dev/null
+
+[ -f "$run/config.db" ] || python3 -c 'import sqlite3,sys; sqlite3.connect(sys.argv[1]).executescript(open(sys.argv[2]).read())' "$run/config.db" "$root/004_SelraNixMLMECS/config.sql"
+printf '[registrykey]\nantispamkey=SOFTWARE\\SelraNix\\AntiSpam\n' > "$run/registrykey.ini"
+engcfg="$run/registry/LocalMachine/software/selranix/antispam/engines/engcfg"
+mkdir -p "$engcfg"
+[ -f "$engcfg/values.xml" ] || printf '<values>\n<value name="Refresh"\ntype="int">0</value>\n</values>\n' > "$engcfg/values.xml"
+
+cd "$run"
+MONO_IOMAP=all MONO_REGISTRY_PATH="$run/registry" exec mono "$root/examples/ServiceHost/bin/Debug/ServiceHost.exe"
