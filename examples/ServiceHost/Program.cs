@@ -1,6 +1,7 @@
 // Example of the suite's service host, which is not part of this repository: it publishes the
 // remoting components on a TCP channel bound to 127.0.0.1, calls their Init, and calls their
-// UnInit once standard input closes.
+// UnInit once standard input closes; it drives the digest plug-in through Init and Start, and Stop
+// when it shuts down.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -10,10 +11,11 @@ using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
 
 using ML.Remoting;
+using ML.Svc;
 
 namespace ServiceHost
 {
-	class Program
+	class Program : IServiceHost
 	{
 		static int Main(string[] args)
 		{
@@ -34,11 +36,15 @@ namespace ServiceHost
 				Console.WriteLine("{0}: Init {1}", component.Key, component.Value.Init(configDir) ? "succeeded" : "failed");
 			}
 
+			IServicePlugin digest = (IServicePlugin)Activator.CreateInstance(Type.GetType("MEDigest.DigestPlugin, MEDigest", true));
+			Console.WriteLine("{0}: Init {1}, Start {2}", digest.GetPluginName(), digest.Init(new Program()), digest.Start());
+
 			Console.WriteLine("Listening on tcp://127.0.0.1:{0}/; close standard input to stop.", props["port"]);
 			while (Console.ReadLine() != null)
 			{
 			}
 
+			digest.Stop();
 			foreach (KeyValuePair<string, IRemotingComponent> component in components)
 				component.Value.UnInit();
 			return 0;
