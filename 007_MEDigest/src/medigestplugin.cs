@@ -297,7 +297,7 @@ namespace MEDigest
 
 
 
-				m_config	 = Configuration.CreateInstance();
+				m_config	 = SelraNix.ML.MECS.Configuration.CreateInstance();
 
 				// Created before the timer starts, so Stop has a handle to signal.
 				m_autoEvent	 = new AutoResetEvent(false);
@@ -666,9 +666,10 @@ namespace MEDigest
 		}
 
 		/// <summary>
-		/// Timer callback that runs once a minute. It holds the instance monitor for the whole run,
-		/// so ticks execute one at a time. The admin and user parts each check their own schedule,
-		/// and an admin failure does not stop the user part.
+		/// Timer callback that runs once a minute. It holds the instance monitor only while it
+		/// checks and sets m_bInProgress, so a tick that comes while a run is in progress skips. The
+		/// admin and user parts each check their own schedule, and an admin failure does not stop
+		/// the user part.
 		/// </summary>
 		private void CheckDigestSchedule(Object stateInfo) 
 		{
@@ -677,16 +678,18 @@ namespace MEDigest
 			// Lock the object in case previous thread holds it
 			Monitor.Enter(this);
 
+			if (m_bInProgress)
+			{
+				Monitor.Exit(this);
+				Trace.WriteLine("Previous schedule is still in progress. Discarding this schedule...", CATEGORY);
+				return;
+			}
+
+			m_bInProgress = true;
+			Monitor.Exit(this);
+
 			try
 			{
-				if (m_bInProgress)
-				{
-					Trace.WriteLine("Previous schedule is still in progress. Discarding this schedule...", CATEGORY);
-					return;
-				}
-
-				m_bInProgress = true;
-
 				DateTime						endDate, startDate;
 
 				// Both digests share one end time taken at the start of the tick. For example, a
@@ -730,8 +733,6 @@ namespace MEDigest
 				// Cleared in finally, so a failed run does not block every later tick.
 				m_bInProgress = false;
 			}
-
-			Monitor.Exit(this);
 		}
 		
 		/// <summary>
