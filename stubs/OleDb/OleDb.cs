@@ -7,7 +7,10 @@
 // Jet SQL translated before it reaches SQLite (only what the suite sends), outside '...' literals:
 //   DELETE * FROM t  ->  DELETE FROM t
 //   a Mod b          ->  a % b
+//   UPDATE t SET t.c = ...  ->  UPDATE t SET c = ...   (SQLite takes no table name before a column it sets)
 // Positional '?' parameters bind in order; [bracketed] names and a trailing ';' work in SQLite as they are.
+// Not translated: '/' of two integers stays SQLite's integer division (Jet divides in floating point), and
+// text compares by case unless the schema declares the column COLLATE NOCASE (Jet ignores case).
 //
 // Values come back with the types Jet gives, chosen by the column's declared type in the CREATE TABLE script
 // (a size in parentheses is ignored), so schema scripts declare columns with these names:
@@ -194,6 +197,7 @@ namespace System.Data.OleDb
 	{
 		static readonly Regex deleteStar = new Regex(@"^\s*DELETE\s+\*\s+FROM\b", RegexOptions.IgnoreCase);
 		static readonly Regex modOperator = new Regex(@"'[^']*'|\bMod\b", RegexOptions.IgnoreCase);
+		static readonly Regex updateTable = new Regex(@"^\s*UPDATE\s+(\w+)\s+SET\b", RegexOptions.IgnoreCase);
 
 		OleDbConnection connection;
 		OleDbTransaction transaction;
@@ -263,6 +267,9 @@ namespace System.Data.OleDb
 		internal static string Translate(string sql)
 		{
 			sql = deleteStar.Replace(sql, "DELETE FROM");
+			Match update = updateTable.Match(sql);
+			if (update.Success)
+				sql = Regex.Replace(sql, @"'[^']*'|\b" + update.Groups[1].Value + @"\.", m => m.Value.StartsWith("'") ? m.Value : string.Empty, RegexOptions.IgnoreCase);
 			return modOperator.Replace(sql, m => m.Value.StartsWith("'") ? m.Value : "%");
 		}
 
@@ -428,6 +435,7 @@ namespace System.Data.OleDb
 		readonly SqliteCommand command;
 		readonly SqliteDataReader reader;
 		Type[] types;
+		bool onRow;
 
 		internal OleDbDataReader(SqliteCommand command, SqliteDataReader reader)
 		{
@@ -474,6 +482,8 @@ namespace System.Data.OleDb
 
 		public override object GetValue(int ordinal)
 		{
+			if (!onRow)
+				throw new InvalidOperationException("No data exists for the row/column.");
 			object value = reader.GetValue(ordinal);
 			Type type = types[ordinal];
 			if (value is DBNull || value.GetType() == type)
@@ -499,7 +509,7 @@ namespace System.Data.OleDb
 		public override string GetDataTypeName(int ordinal) { return reader.GetDataTypeName(ordinal); }
 		public override string GetName(int ordinal) { return reader.GetName(ordinal); }
 		public override int GetOrdinal(string name) { return reader.GetOrdinal(name); }
-		public override bool IsDBNull(int ordinal) { return reader.IsDBNull(ordinal); }
+		public override bool IsDBNull(int ordinal) { return GetValue(ordinal) is DBNull; }
 		public override object this[int ordinal] { get { return GetValue(ordinal); } }
 		public override object this[string name] { get { return GetValue(GetOrdinal(name)); } }
 		public override bool GetBoolean(int ordinal) { return (bool)GetValue(ordinal); }
@@ -526,12 +536,14 @@ namespace System.Data.OleDb
 
 		public override bool Read()
 		{
-			return reader.Read();
+			onRow = reader.Read();
+			return onRow;
 		}
 
 		public override bool NextResult()
 		{
 			bool more = reader.NextResult();
+			onRow = false;
 			if (more)
 				SetTypes();
 			return more;
