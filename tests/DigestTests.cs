@@ -72,8 +72,7 @@ namespace Tests
 			// <DIGEST><RECIPIENT...><PERIOD start="..." end="..."/>
 			int start = body.IndexOf("start=\"") + 7, end = body.IndexOf("end=\"") + 5;
 			DateTime from = DateTime.Parse(body.Substring(start, 19)), to = DateTime.Parse(body.Substring(end, 19));
-			// The report gives whole seconds, rounded.
-			Assert.InRange((DateTime.Now - to).TotalSeconds, -1, 120);
+			Assert.InRange((DateTime.Now - to).TotalSeconds, 0, 120);
 			return from.ToString("s") + "/" + to.ToString("s");
 		}
 

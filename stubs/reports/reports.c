@@ -65,8 +65,9 @@ static void append_escaped(buf_t *b, const char *s)
 
 static void append_date(buf_t *b, double oadate)
 {
-	/* OLE Automation dates count days from 1899-12-30; 25569 of them is 1970-01-01. */
-	time_t t = (time_t)((oadate - 25569.0) * 86400.0 + 0.5);
+	/* OLE Automation dates count days from 1899-12-30; 25569 of them is 1970-01-01. They hold
+	 * milliseconds, so those are rounded before the seconds are taken. */
+	time_t t = (time_t)((long long)((oadate - 25569.0) * 86400000.0 + 0.5) / 1000);
 	struct tm tm;
 	char s[32];
 	gmtime_r(&t, &tm);
