@@ -38,7 +38,7 @@ namespace Dashboard
 		{
 			IDashBoard LANDETRODashboardPlugin = DashBoardStatistics.CreateInstance();
 			IRemoteDashboardObject IRDashboardObject = LANDETRODashboardPlugin.getRemoteDashboardObject();
-			return IRDashboardObject.getMTAlogging(out reset_list);
+			return (MTALogEntry[])IRDashboardObject.getMTAlogging(out reset_list).ToArray(typeof(MTALogEntry));
 		}
 
 		/// <summary>
@@ -48,7 +48,7 @@ namespace Dashboard
 		{
 			IDashBoard LANDETRODashboardPlugin = DashBoardStatistics.CreateInstance();
 			IRemoteDashboardObject IRDashboardObject = LANDETRODashboardPlugin.getRemoteDashboardObject();
-			return IRDashboardObject.getMTAloggingAll();
+			return (MTALogEntry[])IRDashboardObject.getMTAloggingAll().ToArray(typeof(MTALogEntry));
 		}
 
 		/// <summary>
