@@ -3,7 +3,7 @@
 // Mono.Data.Sqlite: the connection string's server (Data Source) names a folder on this machine and
 // its database (Initial Catalog) an existing SQLite file in it; user and password are not checked.
 // Values get the types SQL Server gives (COUNT is Int32); DateTime parameters are bound as
-// "yyyy-MM-dd HH:mm:ss" text, the form the DATETIME columns hold.
+// "yyyy-MM-dd HH:mm:ss[.fffffff]" text, the form the DATETIME columns hold.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -101,7 +101,7 @@ namespace System.Data.SqlClient
 			SqliteCommand cmd = new SqliteCommand(CommandText, Connection.sqlite);
 			foreach (SqlParameter p in Parameters)
 			{
-				object value = p.Value is DateTime ? ((DateTime)p.Value).ToString("yyyy-MM-dd HH:mm:ss") : p.Value;
+				object value = p.Value is DateTime ? ((DateTime)p.Value).ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF", System.Globalization.CultureInfo.InvariantCulture) : p.Value;
 				cmd.Parameters.Add(new SqliteParameter(p.ParameterName, value));
 			}
 			return cmd;
