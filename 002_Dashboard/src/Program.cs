@@ -47,7 +47,7 @@ namespace Dashboard
 		static void Print(MTALogEntry[] entries)
 		{
 			foreach (MTALogEntry e in entries)
-				Console.WriteLine("{0}\t{1}\t{2}\t{3}\t{4}\t{5}\t{6}\t{7}\t{8}", e.ReceivedTime, e.ProcessedTime, e.EngineID, e.MessageType2, e.Sender, e.Recipient, e.MessageID, e.Subject, e.Description);
+				Console.WriteLine("{0}\t{1}\t{2}\t{3}\t{4}\t{5}\t{6}\t{7}\t{8}", e.ReceivedTime, e.ProcessedTime, e.EngineID, e.MessageType + "/" + e.MessageType2, e.Sender, e.Recipient, e.MessageID, e.Subject, e.Description);
 		}
 	}
 }
