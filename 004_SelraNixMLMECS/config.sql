@@ -45,12 +45,12 @@ CREATE TABLE perimetersmtpservers (id INTEGER PRIMARY KEY, ip TEXT, description 
 
 CREATE TABLE domain_list (id INTEGER PRIMARY KEY, entry TEXT, description TEXT);
 
-CREATE TABLE antispam2_whitelist (id INTEGER PRIMARY KEY, entry TEXT, type INTEGER, description TEXT);
+CREATE TABLE antispam2_whitelist (id INTEGER PRIMARY KEY, entry TEXT COLLATE NOCASE, type INTEGER, description TEXT);
 
 CREATE TABLE move_to_exchange (id INTEGER PRIMARY KEY, Username TEXT, Password TEXT);
 INSERT INTO move_to_exchange VALUES (1, '', '');
 
-CREATE TABLE actions (id INTEGER PRIMARY KEY, stringid TEXT, actionsflag INTEGER, forwardtoemail TEXT, movetofolder TEXT);
+CREATE TABLE actions (id INTEGER PRIMARY KEY, stringid TEXT COLLATE NOCASE, actionsflag INTEGER, forwardtoemail TEXT, movetofolder TEXT);
 
 CREATE TABLE ls_settings (id INTEGER PRIMARY KEY, listname TEXT, [domain] TEXT);
 

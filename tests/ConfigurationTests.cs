@@ -139,7 +139,7 @@ INSERT INTO plugingroupmembership VALUES (42, 7);";
 
 			Assert.Equal("a.com,b.com", Scalar("SELECT group_concat(entry) FROM (SELECT entry FROM domain_list ORDER BY entry)"));
 			Assert.Equal(@"D:\pickup", Scalar("SELECT pickupdirectorypath FROM tb_general"));
-			Assert.Equal(1L, Scalar("SELECT isedgeserver FROM tb_exchenv"));
+			Assert.Equal(true, Scalar("SELECT isedgeserver FROM tb_exchenv"));
 			Assert.Equal(@"D:\rep.mdb", Scalar("SELECT dbpath FROM dledb WHERE id=1"));
 			Assert.Equal("u/p", Scalar("SELECT Username || '/' || Password FROM move_to_exchange"));
 			Assert.Equal(3, config.GetActionFlag("DNSBL"));
