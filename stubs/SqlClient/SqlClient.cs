@@ -29,19 +29,16 @@ namespace System.Data.SqlClient
 
 		public bool IntegratedSecurity
 		{
-			get { return Get("Integrated Security") == "True"; }
-			set { this["Integrated Security"] = value.ToString(); }
+			set { this["Integrated Security"] = value; }
 		}
 
 		public string UserID
 		{
-			get { return Get("User ID"); }
 			set { this["User ID"] = value; }
 		}
 
 		public string Password
 		{
-			get { return Get("Password"); }
 			set { this["Password"] = value; }
 		}
 
@@ -69,7 +66,7 @@ namespace System.Data.SqlClient
 
 	internal class SqlParameter
 	{
-		public string ParameterName;
+		public string ParameterName { get; set; }
 		public object Value { get; set; }
 	}
 
@@ -94,7 +91,7 @@ namespace System.Data.SqlClient
 	{
 		public SqlConnection Connection { get; set; }
 		public string CommandText { get; set; }
-		public SqlParameterCollection Parameters = new SqlParameterCollection();
+		public SqlParameterCollection Parameters { get; } = new SqlParameterCollection();
 
 		SqliteCommand Prepare()
 		{
