@@ -1,6 +1,6 @@
 // Example of the suite's service host, which is not part of this repository: it publishes the
-// remoting components on a TCP channel bound to 127.0.0.1, calls their Init, and calls their
-// UnInit once standard input closes.
+// remoting components on a TCP channel bound to 127.0.0.1 and on an IPC channel, calls their
+// Init, and calls their UnInit once standard input closes.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,6 +8,7 @@ using System.Configuration;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
+using System.Runtime.Remoting.Channels.Ipc;
 
 using ML.Remoting;
 
@@ -23,10 +24,16 @@ namespace ServiceHost
 			BinaryServerFormatterSinkProvider formatter = new BinaryServerFormatterSinkProvider();
 			formatter.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
 			ChannelServices.RegisterChannel(new TcpChannel(props, null, formatter), false);
+			Hashtable ipcProps = new Hashtable();
+			ipcProps["portName"] = ConfigurationManager.AppSettings["IpcPortName"];
+			BinaryServerFormatterSinkProvider ipcFormatter = new BinaryServerFormatterSinkProvider();
+			ipcFormatter.TypeFilterLevel = formatter.TypeFilterLevel;
+			ChannelServices.RegisterChannel(new IpcChannel(ipcProps, null, ipcFormatter), false);
 
 			string configDir = ConfigurationManager.AppSettings["ProductPath"];
 			Dictionary<string, IRemotingComponent> components = new Dictionary<string, IRemotingComponent>();
 			components["Configuration"] = (IRemotingComponent)SelraNix.ML.MECS.Configuration.CreateInstance();
+			components["TicketManager"] = (IRemotingComponent)SelraNix.ML.TicketManager.TicketManager.CreateInstance();
 
 			foreach (KeyValuePair<string, IRemotingComponent> component in components)
 			{
@@ -34,7 +41,7 @@ namespace ServiceHost
 				Console.WriteLine("{0}: Init {1}", component.Key, component.Value.Init(configDir) ? "succeeded" : "failed");
 			}
 
-			Console.WriteLine("Listening on tcp://127.0.0.1:{0}/; close standard input to stop.", props["port"]);
+			Console.WriteLine("Listening on tcp://127.0.0.1:{0}/ and ipc://{1}/; close standard input to stop.", props["port"], ipcProps["portName"]);
 			while (Console.ReadLine() != null)
 			{
 			}
