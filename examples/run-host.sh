@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
-# Starts the example host on a fresh data folder (default examples/run): the configuration database made
-# from the shipped schema, registrykey.ini and the registry values the components read. Close standard
+# Starts the example host on a fresh data folder (default examples/run): the configuration and ticket databases made
+# from the shipped schemas, registrykey.ini and the registry values the components read. Close standard
 # input (Ctrl-D) to stop it.
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
@@ -9,6 +9,8 @@ mkdir -p "$run"
 dotnet build -v q "$root/examples/ServiceHost/ServiceHost.csproj" >/dev/null
 
 [ -f "$run/config.db" ] || python3 -c 'import sqlite3,sys; sqlite3.connect(sys.argv[1]).executescript(open(sys.argv[2]).read())' "$run/config.db" "$root/004_SelraNixMLMECS/config.sql"
+mkdir -p "$run/data"
+[ -f "$run/data/ticketmgr.mdb" ] || python3 -c 'import sqlite3,sys; sqlite3.connect(sys.argv[1]).executescript(open(sys.argv[2]).read())' "$run/data/ticketmgr.mdb" "$root/005_SelraNixMLTicketManager/ticketmgr.sql"
 printf '[registrykey]\nantispamkey=SOFTWARE\\SelraNix\\AntiSpam\n' > "$run/registrykey.ini"
 engcfg="$run/registry/LocalMachine/software/selranix/antispam/engines/engcfg"
 mkdir -p "$engcfg"
