@@ -90,10 +90,9 @@ namespace Tests
 		[InlineData("ipc")]
 		public void ProxyAddsAndChecksTicketsOnTheHost(string scheme)
 		{
-			int port;
 			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
-			port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
 			listener.Stop();
 			string ipcName = "tmtests-" + Path.GetFileName(folder);
 			domain = TestSupport.NewDomain(folder, "ProductPath", folder, "RemotingPort", port.ToString(), "IpcPortName", ipcName);
