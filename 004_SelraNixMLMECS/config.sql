@@ -56,3 +56,13 @@ CREATE TABLE ls_settings (id INTEGER PRIMARY KEY, listname TEXT, [domain] TEXT);
 
 CREATE TABLE plugingroups (id INTEGER PRIMARY KEY, enabled INTEGER);
 CREATE TABLE plugingroupmembership (pluginid INTEGER, plugingroupid INTEGER);
+
+-- Public folder training (003's CfgDB.cs): the WebDAV server and account (the password in the stored-password
+-- encoding), the training switch (on when enabled and select_pf 3), the token files and the antispam lists.
+CREATE TABLE webdav_settings (url TEXT, username TEXT, [password] TEXT, [domain] TEXT);
+INSERT INTO webdav_settings VALUES ('http://127.0.0.1:8086/public/', '', '', '');
+CREATE TABLE pf_config (enabled INTEGER, timeout INTEGER, select_pf INTEGER);
+INSERT INTO pf_config VALUES (0, 30, 0);
+CREATE TABLE antispam2_spamfilter (ham_tok_file TEXT, spam_tok_file TEXT);
+INSERT INTO antispam2_spamfilter VALUES ('hamtokens.dat', 'spamtokens.dat');
+CREATE TABLE antispam2_blacklist (id INTEGER PRIMARY KEY, entry TEXT, type INTEGER, description TEXT);

@@ -5,7 +5,7 @@
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 run=${1:-$root/examples/run}
-mkdir -p "$run"
+mkdir -p "$run" "$run/temp"
 dotnet build -v q "$root/examples/ServiceHost/ServiceHost.csproj" >/dev/null
 
 [ -f "$run/config.db" ] || python3 -c 'import sqlite3,sys; sqlite3.connect(sys.argv[1]).executescript(open(sys.argv[2]).read())' "$run/config.db" "$root/004_SelraNixMLMECS/config.sql"

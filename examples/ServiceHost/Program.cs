@@ -27,6 +27,7 @@ namespace ServiceHost
 			string configDir = ConfigurationManager.AppSettings["ProductPath"];
 			Dictionary<string, IRemotingComponent> components = new Dictionary<string, IRemotingComponent>();
 			components["Configuration"] = (IRemotingComponent)SelraNix.ML.MECS.Configuration.CreateInstance();
+			components["PublicFolderTraining"] = (IRemotingComponent)SelraNix.ML.AST.WdPFolders.PublicFolderTraining.CreateInstance();
 
 			foreach (KeyValuePair<string, IRemotingComponent> component in components)
 			{

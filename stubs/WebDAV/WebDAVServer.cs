@@ -75,6 +75,10 @@ namespace WebDAVStub
 				HttpListenerResponse response = context.Response;
 				try
 				{
+					// The body is read whole first, so that a refused request leaves none of it on the connection.
+					string body;
+					using (StreamReader reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
+						body = reader.ReadToEnd();
 					HttpListenerBasicIdentity identity = context.User == null ? null : context.User.Identity as HttpListenerBasicIdentity;
 					if (user != null && (identity == null || identity.Name != user || identity.Password != password))
 					{
@@ -82,7 +86,7 @@ namespace WebDAVStub
 						response.AddHeader("WWW-Authenticate", "Basic realm=\"public\"");
 					}
 					else
-						Handle(context.Request, response);
+						Handle(context.Request, body, response);
 				}
 				catch (Exception e)
 				{
@@ -93,20 +97,15 @@ namespace WebDAVStub
 			}
 		}
 
-		void Handle(HttpListenerRequest request, HttpListenerResponse response)
+		void Handle(HttpListenerRequest request, string body, HttpListenerResponse response)
 		{
 			string path = Local(request.Url.AbsolutePath);
 			switch (request.HttpMethod)
 			{
 				case "SEARCH":
-					string sql;
-					using (StreamReader reader = new StreamReader(request.InputStream, Encoding.UTF8))
-					{
-						XmlDocument query = new XmlDocument();
-						query.LoadXml(reader.ReadToEnd());
-						sql = query.GetElementsByTagName("sql", "DAV:")[0].InnerText;
-					}
-					Search(sql, response);
+					XmlDocument query = new XmlDocument();
+					query.LoadXml(body);
+					Search(query.GetElementsByTagName("sql", "DAV:")[0].InnerText, response);
 					break;
 				case "MKCOL":
 					if (Directory.Exists(path) || File.Exists(path))
