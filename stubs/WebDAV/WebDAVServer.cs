@@ -43,8 +43,6 @@ namespace WebDAVStub
 			}
 			Url = "http://127.0.0.1:" + port + "/";
 			listener.Prefixes.Add(Url);
-			if (user != null)
-				listener.AuthenticationSchemes = AuthenticationSchemes.Basic;
 			listener.Start();
 			thread = new Thread(Serve);
 			thread.IsBackground = true;
@@ -79,8 +77,8 @@ namespace WebDAVStub
 					string body;
 					using (StreamReader reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
 						body = reader.ReadToEnd();
-					HttpListenerBasicIdentity identity = context.User == null ? null : context.User.Identity as HttpListenerBasicIdentity;
-					if (user != null && (identity == null || identity.Name != user || identity.Password != password))
+					string authorization = context.Request.Headers["Authorization"];
+					if (user != null && authorization != "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + password)))
 					{
 						response.StatusCode = 401;
 						response.AddHeader("WWW-Authenticate", "Basic realm=\"public\"");

@@ -116,8 +116,10 @@ void cpp_extract_tokens_from_message(CSpamFilter *filter, const char *msg, unsig
 
 int __pclsLibSpam_flush_db(LibSpamNative *native, const char *hamfile, const char *spamfile)
 {
-	int ham = flush_file(&native->ham.t, hamfile);
-	int spam = flush_file(&native->spam.t, spamfile);
+	int ham, spam;
+	if (!native || !hamfile || !spamfile) return -1;
+	ham = flush_file(&native->ham.t, hamfile);
+	spam = flush_file(&native->spam.t, spamfile);
 	return ham || spam ? -1 : 0;
 }
 
