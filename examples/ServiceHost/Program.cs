@@ -36,6 +36,7 @@ namespace ServiceHost
 			Dictionary<string, IRemotingComponent> components = new Dictionary<string, IRemotingComponent>();
 			components["Configuration"] = (IRemotingComponent)SelraNix.ML.MECS.Configuration.CreateInstance();
 			components["TicketManager"] = (IRemotingComponent)SelraNix.ML.TicketManager.TicketManager.CreateInstance();
+			components["DashBoardStatistics"] = (IRemotingComponent)SelraNix.ML.MEDashBoardPlugin.DashBoardStatistics.CreateInstance();
 			components["PublicFolderTraining"] = (IRemotingComponent)SelraNix.ML.AST.WdPFolders.PublicFolderTraining.CreateInstance();
 
 			foreach (KeyValuePair<string, IRemotingComponent> component in components)
