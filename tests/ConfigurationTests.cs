@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.IO;
 using Microsoft.Win32;
-using Mono.Data.Sqlite;
 using SelraNix.ML.MECS;
 using Xunit;
 
@@ -61,15 +60,7 @@ INSERT INTO plugingroupmembership VALUES (42, 7);";
 
 		object Scalar(string sql)
 		{
-			using (SqliteConnection conn = new SqliteConnection("Data Source=" + db))
-			{
-				conn.Open();
-				using (SqliteCommand cmd = conn.CreateCommand())
-				{
-					cmd.CommandText = sql;
-					return cmd.ExecuteScalar();
-				}
-			}
+			return TestSupport.Scalar(db, sql);
 		}
 
 		[Fact]

@@ -65,15 +65,7 @@ namespace Tests
 		/// <summary>Changes the configuration database and its refresh value, as the configuration's setters do.</summary>
 		void Configure(string sql)
 		{
-			using (Mono.Data.Sqlite.SqliteConnection conn = new Mono.Data.Sqlite.SqliteConnection("Data Source=" + configDb))
-			{
-				conn.Open();
-				using (Mono.Data.Sqlite.SqliteCommand cmd = conn.CreateCommand())
-				{
-					cmd.CommandText = sql;
-					cmd.ExecuteNonQuery();
-				}
-			}
+			TestSupport.Scalar(configDb, sql);
 			using (RegistryKey k = Registry.LocalMachine.CreateSubKey(refreshKey))
 				k.SetValue("Refresh", (int)k.GetValue("Refresh") + 1);
 		}

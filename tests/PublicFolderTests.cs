@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
-using Mono.Data.Sqlite;
 using SelraNix.ML.AST.WdPFolders;
 using WebDAVStub;
 using Xunit;
@@ -202,15 +201,7 @@ namespace Tests
 		public void TheConfigTimerTakesUpChangedSettings()
 		{
 			Start(false);
-			using (SqliteConnection conn = new SqliteConnection("Data Source=" + db))
-			{
-				conn.Open();
-				using (SqliteCommand cmd = conn.CreateCommand())
-				{
-					cmd.CommandText = "UPDATE pf_config SET select_pf=3";
-					cmd.ExecuteNonQuery();
-				}
-			}
+			TestSupport.Scalar(db, "UPDATE pf_config SET select_pf=3");
 			domain.DoCallBack(ShortenConfigTimer);
 
 			Until(() => FoldersMade(Root, Subfolders, "Processed"));

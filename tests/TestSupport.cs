@@ -29,6 +29,20 @@ namespace Tests
 			return dbPath;
 		}
 
+		/// <summary>Runs the SQL on the database and returns the first value it gives.</summary>
+		public static object Scalar(string db, string sql)
+		{
+			using (SqliteConnection conn = new SqliteConnection("Data Source=" + db))
+			{
+				conn.Open();
+				using (SqliteCommand cmd = conn.CreateCommand())
+				{
+					cmd.CommandText = sql;
+					return cmd.ExecuteScalar();
+				}
+			}
+		}
+
 		static void Execute(SqliteConnection conn, string sql)
 		{
 			using (SqliteCommand cmd = conn.CreateCommand())

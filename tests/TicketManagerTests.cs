@@ -10,7 +10,6 @@ using System.Runtime.Remoting.Channels.Ipc;
 using System.Runtime.Remoting.Channels.Tcp;
 using System.Threading;
 using System.Threading.Tasks;
-using Mono.Data.Sqlite;
 using SelraNix.ML.TicketManager;
 using SelraNix.ML.TicketManager.Base;
 using TicketManagerProxy;
@@ -59,15 +58,7 @@ namespace Tests
 
 		object Scalar(string sql)
 		{
-			using (SqliteConnection conn = new SqliteConnection("Data Source=" + db))
-			{
-				conn.Open();
-				using (SqliteCommand cmd = conn.CreateCommand())
-				{
-					cmd.CommandText = sql;
-					return cmd.ExecuteScalar();
-				}
-			}
+			return TestSupport.Scalar(db, sql);
 		}
 
 		string AddTicket()
