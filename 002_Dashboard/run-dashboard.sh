@@ -12,13 +12,7 @@ bin=$root/002_Dashboard/bin/Debug
 mkdir -p "$run/GFIMON"
 dotnet build -v q "$root/002_Dashboard/Dashboard.csproj" >/dev/null
 
-[ -f "$run/config.db" ] || python3 -c 'import sqlite3,sys; sqlite3.connect(sys.argv[1]).executescript(open(sys.argv[2]).read())' "$run/config.db" "$root/004_SelraNixMLMECS/config.sql"
-printf '[registrykey]\nantispamkey=SOFTWARE\\SelraNix\\AntiSpam\n' > "$run/registrykey.ini"
-printf '[registrykey]\nusekey=SOFTWARE\\SelraNix\\AntiSpam\n' > "$bin/registrykey.ini"
-key="$run/registry/LocalMachine/software/selranix/antispam"
-mkdir -p "$key/config"
-printf '<values>\n<value name="Path"\ntype="string">%s</value>\n</values>\n' "$run" > "$key/values.xml"
-[ -f "$key/config/values.xml" ] || printf '<values>\n<value name="language"\ntype="string">english</value>\n</values>\n' > "$key/config/values.xml"
+. "$root/examples/prepare-run.sh"
 
 cd "$run"
 MONO_IOMAP=all MONO_REGISTRY_PATH="$run/registry" exec mono "$bin/Dashboard.exe" "$@"
