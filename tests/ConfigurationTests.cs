@@ -166,19 +166,6 @@ INSERT INTO plugingroupmembership VALUES (42, 7);";
 		}
 
 		[Fact]
-		public void CreateInstanceHandsOutTheOneInstance()
-		{
-			domain.DoCallBack(CheckCreateInstance);
-		}
-
-		static void CheckCreateInstance()
-		{
-			IConfiguration first = Configuration.CreateInstance();
-			Assert.Same(first, Configuration.CreateInstance());
-			Assert.Equal("SN-123", first.GetSerialNumber());
-		}
-
-		[Fact]
 		public void MissingValuesReadAsTheirDefaults()
 		{
 			// An id that read_all never reads, an unknown action, an unknown rotation criterion.

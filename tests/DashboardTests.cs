@@ -63,19 +63,20 @@ namespace Tests
 		}
 
 		/// <summary>Changes the configuration database and its refresh value, as the configuration's setters do.</summary>
-		void Configure(string sql)
+		void Configure(string sql, params object[] values)
 		{
-			TestSupport.Scalar(configDb, sql);
+			TestSupport.Scalar(configDb, sql, values);
 			using (RegistryKey k = Registry.LocalMachine.CreateSubKey(refreshKey))
 				k.SetValue("Refresh", (int)k.GetValue("Refresh") + 1);
 		}
 
 		/// <summary>A reporting log database (backend 0: Access file, 1: SQL Server database in this folder) that DLE id 1 names.</summary>
-		void UseReports(int backend, string file, params string[] rows)
+		void UseReports(int backend, string file, params object[][] rows)
 		{
-			TestSupport.CreateDb("001_SelraNixMLMEDashBoardPlugin/reportslog.sql", Path.Combine(folder, file), rows);
-			Configure(string.Format("UPDATE dledb SET dbbackend={0}, dbpath='{1}', dbserver='{2}', dbdatabase='{3}' WHERE id=1",
-				backend, Path.Combine(folder, file), folder, file));
+			string db = TestSupport.CreateDb("001_SelraNixMLMEDashBoardPlugin/reportslog.sql", Path.Combine(folder, file));
+			foreach (object[] row in rows)
+				TestSupport.Scalar(db, (string)row[0], row.Skip(1).ToArray());
+			Configure("UPDATE dledb SET dbbackend=?, dbpath=?, dbserver=?, dbdatabase=? WHERE id=1", backend, db, folder, file);
 		}
 
 		static string At(DateTime t)
@@ -83,9 +84,10 @@ namespace Tests
 			return t.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
 		}
 
-		static string In(DateTime t) { return "INSERT INTO log_in VALUES ('" + At(t) + "')"; }
-		static string Out(DateTime t) { return "INSERT INTO log_out VALUES ('" + At(t) + "')"; }
-		static string As(DateTime t, int module, int action) { return "INSERT INTO log_as VALUES ('" + At(t) + "', " + module + ", " + action + ")"; }
+		/// <summary>Rows for UseReports: the SQL, then its values.</summary>
+		static object[] In(DateTime t) { return new object[] { "INSERT INTO log_in VALUES (?)", At(t) }; }
+		static object[] Out(DateTime t) { return new object[] { "INSERT INTO log_out VALUES (?)", At(t) }; }
+		static object[] As(DateTime t, int module, int action) { return new object[] { "INSERT INTO log_as VALUES (?, ?, ?)", At(t), module, action }; }
 
 		[Fact]
 		public void ServiceStatusFillsSixSlotsInOrder()
@@ -234,7 +236,7 @@ namespace Tests
 		[Fact]
 		public void WithoutADatabaseTheCountsAreZero()
 		{
-			Configure(string.Format("UPDATE dledb SET dbbackend=1, dbserver='{0}', dbdatabase='missing' WHERE id=1", folder));
+			Configure("UPDATE dledb SET dbbackend=1, dbserver=?, dbdatabase='missing' WHERE id=1", folder);
 			IRemoteDashboardObject plugin = Plugin();
 			plugin.OpenDB();
 
@@ -291,7 +293,7 @@ namespace Tests
 		[InlineData("", false, ServiceStatusIcon.None, "")]
 		public void LicenceStatusReportsTheExpiredEvaluation(string serial, bool shown, ServiceStatusIcon icon, string text)
 		{
-			Configure("INSERT INTO registration VALUES ('" + serial + "')");
+			Configure("INSERT INTO registration VALUES (?)", serial);
 			ServiceStatusIcon gotIcon = ServiceStatusIcon.None;
 			string got = "";
 

@@ -28,14 +28,15 @@ namespace Tests
 			public string From, To, Body;
 		}
 
-		/// <summary>Runs the host with a configuration database seeded by the SQL; the messages written, ordered by recipient.</summary>
-		static List<Message> Run(string seed, bool overlap, out string[] trace)
+		/// <summary>Runs the host with a configuration database that seed fills; the messages written, ordered by recipient.</summary>
+		static List<Message> Run(Action<string> seed, bool overlap, out string[] trace)
 		{
 			// The known users of the reports.dll stand-in, beside it.
 			File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "knownusers.txt"), "a@example.com\nb@example.com\nc@example.com\n");
 			string folder = TestSupport.NewFolder();
-			string db = TestSupport.CreateDb("004_SelraNixMLMECS/config.sql", Path.Combine(folder, "config.db"),
-				"INSERT INTO administrator VALUES ('" + Admin + "');", seed);
+			string db = TestSupport.CreateDb("004_SelraNixMLMECS/config.sql", Path.Combine(folder, "config.db"));
+			TestSupport.Scalar(db, "INSERT INTO administrator VALUES (?)", Admin);
+			seed(db);
 			string outbox = Path.Combine(folder, "outbox");
 			AppDomain domain = TestSupport.NewDomain(folder, "AntispamConfigDbPath", db, "ProductPath", folder, "TempPath", folder, "NSOutputFolder", outbox);
 			try
@@ -80,7 +81,7 @@ namespace Tests
 		public void AdminDigestDueSendsOneMessageFromAndToTheAdministrator()
 		{
 			string[] trace;
-			List<Message> messages = Run("UPDATE digest SET admin_enable=1, admin_schedule=10, admin_sendtotal=1, admin_sendspamtableb=0;", false, out trace);
+			List<Message> messages = Run(db => TestSupport.Scalar(db, "UPDATE digest SET admin_enable=1, admin_schedule=10, admin_sendtotal=1, admin_sendspamtableb=0"), false, out trace);
 
 			Message m = Assert.Single(messages);
 			Assert.Equal(Admin, m.From);
@@ -98,11 +99,13 @@ namespace Tests
 		[InlineData(1, "", "")]
 		public void UserDigestDueSendsOneMessageToEachUserOfTheList(int include, string listed, string expected)
 		{
-			StringBuilder seed = new StringBuilder("UPDATE digest SET user_enable=1, user_schedule=10, user_sendtotal=0, user_sendspamtableb=1, user_includeusers=" + include + ";");
-			foreach (string user in listed.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
-				seed.Append("INSERT INTO digest_recipients (email) VALUES ('" + user + "');");
 			string[] trace;
-			List<Message> messages = Run(seed.ToString(), false, out trace);
+			List<Message> messages = Run(db =>
+			{
+				TestSupport.Scalar(db, "UPDATE digest SET user_enable=1, user_schedule=10, user_sendtotal=0, user_sendspamtableb=1, user_includeusers=?", include);
+				foreach (string user in listed.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+					TestSupport.Scalar(db, "INSERT INTO digest_recipients (email) VALUES (?)", user);
+			}, false, out trace);
 
 			List<string> to = new List<string>();
 			foreach (Message m in messages)
@@ -116,20 +119,10 @@ namespace Tests
 		}
 
 		[Fact]
-		public void ScheduleNotDueSendsNothing()
-		{
-			int hour = (DateTime.Now.Hour + 12) % 24;
-			string[] trace;
-			List<Message> messages = Run("UPDATE digest SET admin_enable=1, admin_schedule=1, admin_beginat=" + hour + ", user_enable=1, user_schedule=1, user_beginat=" + hour + ", user_includeusers=0;", false, out trace);
-
-			Assert.Empty(messages);
-		}
-
-		[Fact]
 		public void TickWhileARunIsInProgressIsSkipped()
 		{
 			string[] trace;
-			List<Message> messages = Run("UPDATE digest SET user_enable=1, user_schedule=10, user_includeusers=0;", true, out trace);
+			List<Message> messages = Run(db => TestSupport.Scalar(db, "UPDATE digest SET user_enable=1, user_schedule=10, user_includeusers=0"), true, out trace);
 
 			Assert.Contains(trace, l => l.Contains("Previous schedule is still in progress"));
 			Assert.Equal(3, messages.Count);

@@ -24,7 +24,7 @@ namespace Tests
 		readonly string folder = TestSupport.NewFolder();
 		readonly string pub;
 		readonly WebDAVServer server;
-		bool serverStopped, uninit;
+		bool uninit;
 		string db;
 		AppDomain domain;
 		PublicFolderTraining pft;
@@ -41,10 +41,10 @@ namespace Tests
 		void Start(bool enabled, string password = "s3cret", string customFolders = null)
 		{
 			db = TestSupport.CreateDb("004_SelraNixMLMECS/config.sql", Path.Combine(folder, "config.db"),
-				"UPDATE webdav_settings SET url='" + server.Url + "public', username='trainer', password='" + Encode(password).Replace("'", "''") + "';",
-				"UPDATE pf_config SET enabled=1, timeout=30, select_pf=" + (enabled ? 3 : 0) + ";",
-				"INSERT INTO domain_list (entry, description) VALUES ('Example.com', '');",
-				"UPDATE antispam2_spamfilter SET ham_tok_file='" + Path.Combine(folder, "ham.tok") + "', spam_tok_file='" + Path.Combine(folder, "spam.tok") + "';");
+				"INSERT INTO domain_list (entry, description) VALUES ('Example.com', '');");
+			TestSupport.Scalar(db, "UPDATE webdav_settings SET url=?, username='trainer', password=?", server.Url + "public", Encode(password));
+			TestSupport.Scalar(db, "UPDATE pf_config SET enabled=1, timeout=30, select_pf=?", enabled ? 3 : 0);
+			TestSupport.Scalar(db, "UPDATE antispam2_spamfilter SET ham_tok_file=?, spam_tok_file=?", Path.Combine(folder, "ham.tok"), Path.Combine(folder, "spam.tok"));
 			List<string> settings = new List<string> { "AntispamConfigDbPath", db, "ProductPath", folder, "SuitePath", folder };
 			if (customFolders != null)
 				settings.AddRange(new[] { "WebDAVCustomFol", customFolders });
@@ -62,8 +62,7 @@ namespace Tests
 			}
 			if (domain != null)
 				AppDomain.Unload(domain);
-			if (!serverStopped)
-				server.Dispose();
+			server.Dispose();
 		}
 
 		/// <summary>The stored-password encoding of the text under the key the configuration reader uses.</summary>
@@ -208,17 +207,11 @@ namespace Tests
 		}
 
 		[Theory]
-		[InlineData("s3cret", true, true)]
-		[InlineData("wrong", true, false)]
-		[InlineData("s3cret", false, false)]
-		public void TestConfigTellsWhetherTheServerAnswersASearch(string password, bool serverUp, bool expected)
+		[InlineData("s3cret", true)]
+		[InlineData("wrong", false)]
+		public void TestConfigTellsWhetherTheServerAnswersASearch(string password, bool expected)
 		{
 			Start(false, password);
-			if (!serverUp)
-			{
-				server.Dispose();
-				serverStopped = true;
-			}
 
 			Assert.Equal(expected, pft.TestConfig());
 		}

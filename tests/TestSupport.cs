@@ -29,8 +29,8 @@ namespace Tests
 			return dbPath;
 		}
 
-		/// <summary>Runs the SQL on the database and returns the first value it gives.</summary>
-		public static object Scalar(string db, string sql)
+		/// <summary>Runs the SQL on the database, the values bound to its '?' marks in order, and returns the first value it gives.</summary>
+		public static object Scalar(string db, string sql, params object[] values)
 		{
 			using (SqliteConnection conn = new SqliteConnection("Data Source=" + db))
 			{
@@ -38,6 +38,8 @@ namespace Tests
 				using (SqliteCommand cmd = conn.CreateCommand())
 				{
 					cmd.CommandText = sql;
+					foreach (object value in values)
+						cmd.Parameters.Add(new SqliteParameter { Value = value });
 					return cmd.ExecuteScalar();
 				}
 			}

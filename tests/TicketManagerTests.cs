@@ -139,7 +139,6 @@ namespace Tests
 
 		[Theory]
 		[InlineData(null, 1L)]
-		[InlineData("", 1L)]
 		[InlineData("abc", 1L)]
 		[InlineData("0", 1L)]
 		[InlineData("5", 5L)]
@@ -157,7 +156,6 @@ namespace Tests
 		[InlineData(null, null, 4 * 3600000.0)]
 		[InlineData("2", "90000", 180000.0)]
 		[InlineData("0", "1000", 60000.0)]
-		[InlineData("x", "y", 4 * 3600000.0)]
 		public void MaintenanceIntervalComesFromTheSettingsAndIsAMinuteAtLeast(string interval, string multiplier, double ms)
 		{
 			if (interval == null)

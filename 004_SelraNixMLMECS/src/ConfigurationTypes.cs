@@ -2,7 +2,9 @@ using System;
 
 namespace SelraNix.ML.MECS
 {
-	/// <summary>Admin digest settings: each value is the index of its column in the digest table.</summary>
+	/// <summary>
+	/// Admin digest settings: each value is the index of its column in the digest table.
+	/// </summary>
 	public enum AdminDigest : byte
 	{
 		Enable = 0,
@@ -13,7 +15,9 @@ namespace SelraNix.ML.MECS
 		SendSpamTableB
 	}
 
-	/// <summary>User digest settings: each value is the index of its column in the digest table.</summary>
+	/// <summary>
+	/// User digest settings: each value is the index of its column in the digest table.
+	/// </summary>
 	public enum UserDigest : byte
 	{
 		Enable = 6,

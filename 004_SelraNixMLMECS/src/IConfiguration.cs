@@ -2,7 +2,9 @@ using System.Collections;
 
 namespace SelraNix.ML.MECS
 {
-	/// <summary>The configuration service as the plug-ins use it.</summary>
+	/// <summary>
+	/// The configuration service as the plug-ins use it.
+	/// </summary>
 	public interface IConfiguration
 	{
 		int GetModExch();

@@ -8,7 +8,9 @@ namespace MailEssentials.Logger
 		void Info(string message, string category);
 	}
 
-	/// <summary>Hands out loggers that write through Trace under their category.</summary>
+	/// <summary>
+	/// Hands out loggers that write through Trace under their category.
+	/// </summary>
 	public static class LogManager
 	{
 		public static ILoggerEx GetLogger(string category)

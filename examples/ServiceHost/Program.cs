@@ -23,14 +23,10 @@ namespace ServiceHost
 			Hashtable props = new Hashtable();
 			props["port"] = int.Parse(ConfigurationManager.AppSettings["RemotingPort"]);
 			props["bindTo"] = "127.0.0.1";
-			BinaryServerFormatterSinkProvider formatter = new BinaryServerFormatterSinkProvider();
-			formatter.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
-			ChannelServices.RegisterChannel(new TcpChannel(props, null, formatter), false);
+			ChannelServices.RegisterChannel(new TcpChannel(props, null, null), false);
 			Hashtable ipcProps = new Hashtable();
 			ipcProps["portName"] = ConfigurationManager.AppSettings["IpcPortName"];
-			BinaryServerFormatterSinkProvider ipcFormatter = new BinaryServerFormatterSinkProvider();
-			ipcFormatter.TypeFilterLevel = formatter.TypeFilterLevel;
-			ChannelServices.RegisterChannel(new IpcChannel(ipcProps, null, ipcFormatter), false);
+			ChannelServices.RegisterChannel(new IpcChannel(ipcProps, null, null), false);
 
 			string configDir = ConfigurationManager.AppSettings["ProductPath"];
 			Dictionary<string, IRemotingComponent> components = new Dictionary<string, IRemotingComponent>();

@@ -1,9 +1,7 @@
 // Stand-in for the licensing library's LANDETRO.Licensing.CheckLicense. No licence can be made or
-// checked here, so it always refuses: it grants an evaluation period of 0 days counted from the
-// application folder's creation, so the evaluation has always expired, and no user-limit grace
-// period is running.
+// checked here, so it always refuses: the evaluation has expired, and no user-limit grace period is
+// running.
 using System;
-using System.IO;
 
 namespace LANDETRO.Licensing
 {
@@ -15,15 +13,12 @@ namespace LANDETRO.Licensing
 
 		public CheckLicense(uint productId, string serialNumber, string applicationPath)
 		{
-			InstallTime = Directory.GetCreationTime(applicationPath);
-			CurrentTime = DateTime.Now;
-			EvaluationPeriod = 0;
 		}
 
-		/// <summary>True when the evaluation notice is due; daysLeft 0 means it has expired.</summary>
+		/// <summary>Always true with daysLeft 0: the evaluation has expired.</summary>
 		public bool EvalExpiredNotification(out int daysLeft)
 		{
-			daysLeft = Math.Max(0, EvaluationPeriod - (CurrentTime - InstallTime.Date).Days);
+			daysLeft = 0;
 			return true;
 		}
 

@@ -21,15 +21,13 @@ namespace SelraNix.ML.NS
 		}
 	}
 
-	/// <summary>A notification made from the template at templateUrl and the data resolved into it.</summary>
+	/// <summary>A notification made from the data resolved into it; the template is not applied here.</summary>
 	public class NotificationObject : IDisposable
 	{
-		string m_templateUrl;
 		string m_data;
 
 		public NotificationObject(string templateUrl)
 		{
-			m_templateUrl = templateUrl;
 		}
 
 		/// <summary>Takes the XML data that the template is resolved with.</summary>
@@ -46,17 +44,10 @@ namespace SelraNix.ML.NS
 
 			StringBuilder sb = new StringBuilder();
 			sb.Append("From: ").Append(envelope.Sender).Append("\r\n");
-			sb.Append("To: ").Append(string.Join(", ", envelope.Recipients.ToArray())).Append("\r\n");
-			sb.Append("Date: ").Append(DateTime.UtcNow.ToString("r")).Append("\r\n");
-			sb.Append("X-Template: ").Append(m_templateUrl).Append("\r\n");
-			sb.Append("MIME-Version: 1.0\r\n");
-			sb.Append("Content-Type: text/xml; charset=utf-8\r\n\r\n");
+			sb.Append("To: ").Append(string.Join(", ", envelope.Recipients.ToArray())).Append("\r\n\r\n");
 			sb.Append(m_data).Append("\r\n");
 
-			// Written under another name first, so a reader of the folder never sees half a message.
-			string path = Path.Combine(folder, Guid.NewGuid().ToString("N"));
-			File.WriteAllText(path + ".tmp", sb.ToString(), new UTF8Encoding(false));
-			File.Move(path + ".tmp", path + ".eml");
+			File.WriteAllText(Path.Combine(folder, Guid.NewGuid().ToString("N") + ".eml"), sb.ToString());
 		}
 
 		public void Dispose()

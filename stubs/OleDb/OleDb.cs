@@ -12,13 +12,9 @@
 // Not translated: '/' of two integers stays SQLite's integer division (Jet divides in floating point), and
 // text compares by case unless the schema declares the column COLLATE NOCASE (Jet ignores case).
 //
-// Values come back with the types Jet gives, chosen by the column's declared type in the CREATE TABLE script
-// (a size in parentheses is ignored), so schema scripts declare columns with these names:
-//   COUNTER, AUTOINCREMENT, INTEGER, INT, LONG -> Int32     SMALLINT, SHORT -> Int16     BYTE, TINYINT -> Byte
-//   BIT, YESNO, LOGICAL, BOOLEAN -> Boolean (stored 0/1)    DATETIME, DATE -> DateTime
-//   TEXT, VARCHAR, CHAR, NVARCHAR, MEMO, LONGTEXT -> String DOUBLE, FLOAT, REAL -> Double
-//   CURRENCY, DECIMAL, NUMERIC, MONEY -> Decimal
-// A Jet COUNTER key is written "id INTEGER PRIMARY KEY AUTOINCREMENT" so SQLite numbers new rows.
+// Values come back with the types Jet gives, chosen by the column's declared type in the CREATE TABLE script,
+// so schema scripts declare columns with these names:
+//   INTEGER -> Int32    BYTE -> Byte    BIT -> Boolean (stored 0/1)    DATETIME -> DateTime    TEXT -> String
 // Columns without a declared type (COUNT(*), other expressions): integers are Int32 (Int64 only when too big),
 // others as SQLite gives them. DateTime values are stored as text "yyyy-MM-dd HH:mm:ss[.fffffff]" (local time
 // as given, no zone), so they compare in order and read back unchanged.
@@ -450,28 +446,18 @@ namespace System.Data.OleDb
 			types = new Type[reader.FieldCount];
 			for (int i = 0; i < types.Length; i++)
 			{
-				string declared = reader.GetDataTypeName(i) ?? string.Empty;
-				int paren = declared.IndexOf('(');
-				if (paren >= 0)
-					declared = declared.Substring(0, paren);
-				switch (declared.Trim().ToUpperInvariant())
+				switch ((reader.GetDataTypeName(i) ?? string.Empty).ToUpperInvariant())
 				{
-					case "COUNTER": case "AUTOINCREMENT": case "INTEGER": case "INT": case "LONG":
+					case "INTEGER":
 						types[i] = typeof(int); break;
-					case "SMALLINT": case "SHORT":
-						types[i] = typeof(short); break;
-					case "BYTE": case "TINYINT":
+					case "BYTE":
 						types[i] = typeof(byte); break;
-					case "BIT": case "YESNO": case "LOGICAL": case "BOOLEAN":
+					case "BIT":
 						types[i] = typeof(bool); break;
-					case "DATETIME": case "DATE":
+					case "DATETIME":
 						types[i] = typeof(DateTime); break;
-					case "TEXT": case "VARCHAR": case "CHAR": case "NVARCHAR": case "MEMO": case "LONGTEXT":
+					case "TEXT":
 						types[i] = typeof(string); break;
-					case "DOUBLE": case "FLOAT": case "REAL":
-						types[i] = typeof(double); break;
-					case "CURRENCY": case "DECIMAL": case "NUMERIC": case "MONEY":
-						types[i] = typeof(decimal); break;
 					default:
 						Type t = reader.GetFieldType(i);
 						types[i] = t == typeof(long) ? typeof(int) : t;

@@ -122,8 +122,6 @@ namespace WebDAVStub
 						response.StatusCode = 404;
 					else if (!Directory.Exists(Path.GetDirectoryName(dest)))
 						response.StatusCode = 409;
-					else if (File.Exists(dest) && request.Headers["Overwrite"] == "F")
-						response.StatusCode = 412;
 					else
 					{
 						response.StatusCode = File.Exists(dest) ? 204 : 201;
@@ -175,7 +173,7 @@ namespace WebDAVStub
 					string ns = name.Substring(0, split), local = name.Substring(split), prefix;
 					if (!Prefixes.TryGetValue(ns, out prefix))
 						continue;
-					xml.AppendFormat("<{0}:{1}>{2}</{0}:{1}>", prefix, local, Escape(Property(ns, local, entry, folders, headers)));
+					xml.AppendFormat("<{0}:{1}>{2}</{0}:{1}>", prefix, local, Escape(Property(ns, local, entry, headers)));
 				}
 				xml.Append("</a:prop></a:propstat></a:response>");
 			}
@@ -187,7 +185,7 @@ namespace WebDAVStub
 			response.OutputStream.Write(body, 0, body.Length);
 		}
 
-		string Property(string ns, string local, string entry, bool folder, Dictionary<string, string> headers)
+		string Property(string ns, string local, string entry, Dictionary<string, string> headers)
 		{
 			string value;
 			if (ns == "urn:schemas:httpmail:")
@@ -197,11 +195,9 @@ namespace WebDAVStub
 			{
 				case "displayname": return Path.GetFileName(entry);
 				case "id": return entry.Substring(root.Length).Replace('\\', '/');
-				case "isfolder": return folder ? "1" : "0";
-				case "ishidden": return "0";
-				case "getcontentlength": return folder ? "0" : new FileInfo(entry).Length.ToString();
-				case "getcontenttype": return folder ? "" : contenttype;
-				case "outlookmessageclass": return folder ? "IPF.Note" : contenttype.ToLowerInvariant().Contains("multipart/report") ? "REPORT.IPM.Note.NDR" : "IPM.Note";
+				case "getcontentlength": return new FileInfo(entry).Length.ToString();
+				case "getcontenttype": return contenttype;
+				case "outlookmessageclass": return contenttype.ToLowerInvariant().Contains("multipart/report") ? "REPORT.IPM.Note.NDR" : "IPM.Note";
 			}
 			return "";
 		}

@@ -1,5 +1,5 @@
-/* Stand-in for libspam, the suite's native Bayesian tokenizer behind LibSpamNET.LibSpam, and for
- * kernel32's lstrlenA that LibSpamNET also calls; mapped in through <dllmap> in LibSpamNET.dll.config.
+/* Stand-in for libspam, the suite's native Bayesian tokenizer behind LibSpamNET.LibSpam; mapped in
+ * through <dllmap> in LibSpamNET.dll.config.
  * A filter collects the tokens of the message text it is handed (runs of at most 64 bytes between
  * white space and the characters <>()[]{},;") with their counts. flush_db adds the collected ham and
  * spam tokens to the two token files, one "token<TAB>count" line each, sorted, and empties the filters. */
@@ -127,9 +127,4 @@ void __pclsLibSpam_release(LibSpamNative *native)
 {
 	clear(&native->spam.t);
 	clear(&native->ham.t);
-}
-
-int lstrlenA(const char *s)
-{
-	return s ? (int)strlen(s) : 0;
 }
