@@ -239,10 +239,10 @@ namespace Tests
 			Hashtable props = new Hashtable();
 			props["port"] = int.Parse(System.Configuration.ConfigurationManager.AppSettings["RemotingPort"]);
 			props["bindTo"] = "127.0.0.1";
-			channels.Add(new TcpChannel(props, null, new BinaryServerFormatterSinkProvider()));
+			channels.Add(new TcpChannel(props, null, null));
 			Hashtable ipcProps = new Hashtable();
 			ipcProps["portName"] = System.Configuration.ConfigurationManager.AppSettings["IpcPortName"];
-			channels.Add(new IpcChannel(ipcProps, null, new BinaryServerFormatterSinkProvider()));
+			channels.Add(new IpcChannel(ipcProps, null, null));
 			foreach (IChannel channel in channels)
 				ChannelServices.RegisterChannel(channel, false);
 			RemotingServices.Marshal(manager, "TicketManager");
