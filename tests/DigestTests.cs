@@ -128,6 +128,20 @@ namespace Tests
 			Assert.Equal(3, messages.Count);
 		}
 
+		[Fact]
+		public void StopRightAfterStartStopsThePlugin()
+		{
+			AppDomain domain = TestSupport.NewDomain(TestSupport.NewFolder());
+			try
+			{
+				TestSupport.Create<DigestHostRunner>(domain).StopAtOnce();
+			}
+			finally
+			{
+				AppDomain.Unload(domain);
+			}
+		}
+
 		/// <summary>The digest table's row as the configuration service gives it; other members are not used.</summary>
 		class DigestConfig : IConfiguration
 		{
@@ -252,6 +266,14 @@ namespace Tests
 			config.UnInit();
 			lock (trace.Lines)
 				return trace.Lines.ToArray();
+		}
+
+		/// <summary>Stop as soon as Start returns, before the plug-in's worker thread has set up.</summary>
+		public void StopAtOnce()
+		{
+			IServicePlugin plugin = (IServicePlugin)Activator.CreateInstance(DigestTests.PluginType);
+			plugin.Start();
+			plugin.Stop();
 		}
 	}
 }

@@ -82,19 +82,25 @@ public class MangIStream : IStream, IDisposable
         // A four-byte unmanaged slot receives the destination's written count. The same count is
         // reported for both the read and written totals.
         unSafeIntPtr = Marshal.AllocHGlobal(Marshal.SizeOf((int)0));
-        int read = origStream.Read(a, 0, (int)toRead);
-        pstm.Write(a, read, unSafeIntPtr);
-        int written = Marshal.ReadInt32(unSafeIntPtr);
+        try
+        {
+            int read = origStream.Read(a, 0, (int)toRead);
+            pstm.Write(a, read, unSafeIntPtr);
+            int written = Marshal.ReadInt32(unSafeIntPtr);
 
-        if (pcbRead != IntPtr.Zero)
-        {
-            Marshal.WriteInt64(pcbRead, (long)written);
+            if (pcbRead != IntPtr.Zero)
+            {
+                Marshal.WriteInt64(pcbRead, (long)written);
+            }
+            if (pcbWritten != IntPtr.Zero)
+            {
+                Marshal.WriteInt64(pcbWritten, (long)written);
+            }
         }
-        if (pcbWritten != IntPtr.Zero)
+        finally
         {
-            Marshal.WriteInt64(pcbWritten, (long)written);
+            Marshal.FreeHGlobal(unSafeIntPtr);
         }
-        Marshal.FreeHGlobal(unSafeIntPtr);
 	}
 
 	public virtual void Commit(int grfCommitFlags)

@@ -33,10 +33,10 @@ namespace MEDigest
 		//Get the list of domains
 		private StringDictionary m_sdDomains = new StringDictionary();
 		/// <summary>
-		/// This filter, not LDAP_FILTER, is the one used for the full search, so disabled accounts
-		/// are not excluded there.
+		/// This filter, not LDAP_FILTER, is the one used for the full search; it excludes disabled
+		/// accounts as LDAP_FILTER does.
 		/// </summary>
-		string searchFilter = "(&(objectClass=person)(objectClass=user)(mail=*)(samAccountName=*))";
+		string searchFilter = "(&(objectClass=person)(objectClass=user)(!(userAccountControl:1.2.840.113556.1.4.803:=2))(mail=*)(samAccountName=*))";
 		
 		/// <summary>
 		/// Results accumulate across calls to GetUserList and are never cleared, so a second call
@@ -54,7 +54,8 @@ namespace MEDigest
 		internal ADUsersLookup(char cDigestUserLookup, ArrayList alLocalDomains)
 		{
 			m_cDigestUserLookup = cDigestUserLookup; 
-			m_alLocalDomains = alLocalDomains;
+			// A copy of its own, so that the finalizer clears nothing of the caller's.
+			m_alLocalDomains = alLocalDomains == null ? null : new ArrayList(alLocalDomains);
 		}
 
 		/// <summary>
@@ -152,7 +153,7 @@ namespace MEDigest
 					{
 						// Only insert names that actually show up in AD for this user
 						// and have an email in AD
-						string addFilter= "(&(objectClass=person)(objectClass=user)(samAccountName=*)(|(mail={0})(proxyAddresses=*{0}*)))";
+						string addFilter= "(&(objectClass=person)(objectClass=user)(!(userAccountControl:1.2.840.113556.1.4.803:=2))(samAccountName=*)(|(mail={0})(proxyAddresses=*{0}*)))";
 						foreach( string user in findUsers)
 						{
 							// Escaping keeps characters like "*" or "(" in an address from
@@ -161,9 +162,9 @@ namespace MEDigest
 							SearchResultCollection results = ds.FindAll();
 							for (int i = 0; i < results.Count; i++)
 							{
-								// Indexing [0] throws if a matched entry has no mail value, since
-								// this filter does not require mail=*.
-								if( ! string.IsNullOrEmpty(results[i].Properties["mail"][0].ToString() ))
+								// This filter does not require mail=*, so an entry without a mail
+								// value is skipped before [0] is read.
+								if( results[i].Properties["mail"].Count > 0 && ! string.IsNullOrEmpty(results[i].Properties["mail"][0].ToString() ))
 								{
 									ADUser adUser = new ADUser();
 									adUser.PrimaryEmail = results[i].Properties["mail"][0].ToString().ToLower();
@@ -178,6 +179,7 @@ namespace MEDigest
 									users.Add( adUser );
 								}
 							}
+							results.Dispose();
 						}
 					}
 					else
@@ -210,6 +212,7 @@ namespace MEDigest
 								}
 							}
 						}
+						results.Dispose();
 					}
 				}
 			}
@@ -244,7 +247,7 @@ namespace MEDigest
         #endregion
         
 		/// <summary>
-		/// Clears collections this instance does not own; m_alLocalDomains belongs to the caller.
+		/// Clears this instance's collections; m_alLocalDomains is its own copy of the caller's list.
 		/// </summary>
 		~ADUsersLookup()
 		{

@@ -16,9 +16,9 @@ namespace MEDigest
 		private string m_sFile;
 		private string m_sBackupFile;
 		/// <summary>
-		/// Backs up the .xml file to .bak, overwriting any earlier backup, then deletes the
+		/// Backs up the .xml file to .bak, removing any earlier backup first, then deletes the
 		/// original. StartFilter rewrites the .xml file from that backup. Failures are only logged,
-		/// so a missing source file leaves no backup.
+		/// so a missing source file leaves no backup and StartFilter fails.
 		/// </summary>
 		public FileFilter(string sFilePath, string sFileName)
 		{
@@ -27,6 +27,7 @@ namespace MEDigest
 				m_sFile			= sFilePath + sFileName + FILE_EXT ;
 				m_sBackupFile   = sFilePath + sFileName + BACKUP_EXT;
 
+				File.Delete(m_sBackupFile);
 				File.Copy(m_sFile, m_sBackupFile, true);
 
 				File.Delete(m_sFile);
@@ -42,13 +43,15 @@ namespace MEDigest
 		public bool StartFilter()
 		{
 			bool rc = false;
+			StreamReader reader			 = null;
+			StreamWriter writer			 = null;
 
 			try
 			{
 				Trace.WriteLine("Starting file filtering ...", CATEGORY);
 
-				StreamReader reader			 = new StreamReader(m_sBackupFile);
-				StreamWriter writer			 = File.CreateText(m_sFile);
+				reader						 = new StreamReader(m_sBackupFile);
+				writer						 = File.CreateText(m_sFile);
 
 				char[] buffer				 = new char[1024];
 				int len						 = 0;
@@ -75,6 +78,13 @@ namespace MEDigest
 			catch (Exception e)
 			{
 				LANDETRO.Common.DebugHelper.LogError(e, CATEGORY);
+			}
+			finally
+			{
+				if (reader != null)
+					reader.Close();
+				if (writer != null)
+					writer.Close();
 			}
 
 			return rc;

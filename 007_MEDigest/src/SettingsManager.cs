@@ -93,6 +93,7 @@ namespace MEDigest
             catch (Exception ex)
             {
                 Log.SaveToLog("Error: Creating or location digest temp folder failed. Using product path: " + ex.ToString());
+                path = productPath;
             }
             return path;
         }
@@ -112,9 +113,11 @@ namespace MEDigest
                     providerName = "FirebirdSql.Data.FirebirdClient";
                     reportDB = REPORTDB.FIREBIRD;
                     //Set the Connection string               
-                    connectionString = string.Format("User=SYSDBA;Password=masterkey;Database={0};DataSource=127.0.0.1;Port=3050;Dialect=3;Charset=NONE;Connection lifetime=15;Pooling=true;MinPoolSize=0;MaxPoolSize=50;Packet Size=8192;ServerType=1", settings.FirebirdPath);
+                    // The password is the FirebirdPassword setting of the host's configuration.
+                    string firebirdPassword = ConfigurationManager.AppSettings["FirebirdPassword"];
+                    connectionString = string.Format("User=SYSDBA;Password={1};Database={0};DataSource=127.0.0.1;Port=3050;Dialect=3;Charset=NONE;Connection lifetime=15;Pooling=true;MinPoolSize=0;MaxPoolSize=50;Packet Size=8192;ServerType=1", settings.FirebirdPath, firebirdPassword);
                     // The password is masked before logging.
-                    Log.SaveToLog(string.Format("Connected using: {0}", connectionString.Replace("Password=masterkey", "Password=****")));
+                    Log.SaveToLog(string.Format("Connected using: {0}", connectionString.Replace("Password=" + firebirdPassword + ";", "Password=****;")));
                 }
                 else if (settings.ReportingDatabaseType == MEC.Configuration.Base.ReportingDatabaseType.MSSQL_Server)
                 {

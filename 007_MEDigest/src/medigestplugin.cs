@@ -253,6 +253,8 @@ namespace MEDigest
 				run.Name = "MEDigestGen";
 				// A foreground thread keeps the process alive until Stop signals m_autoEvent.
 				run.IsBackground = false;
+				// Created before the worker starts, so Stop has a handle to signal.
+				m_autoEvent	 = new AutoResetEvent(false);
 				run.Start();
 
 				return true;
@@ -266,7 +268,7 @@ namespace MEDigest
 
 		/// <summary>
 		/// Releases StartPlugin from its wait so it can dispose the timer. m_autoEvent is created
-		/// on the worker thread, so it must exist before this runs.
+		/// by Start, before the worker thread runs.
 		/// </summary>
 		void ML.Svc.IServicePlugin.Stop()
 		{
@@ -298,9 +300,6 @@ namespace MEDigest
 
 
 				m_config	 = SelraNix.ML.MECS.Configuration.CreateInstance();
-
-				// Created before the timer starts, so Stop has a handle to signal.
-				m_autoEvent	 = new AutoResetEvent(false);
 
 				// Create the shared Context object for the ThreadPool
 				MEDigestContext medigestContext = new MEDigestContext();

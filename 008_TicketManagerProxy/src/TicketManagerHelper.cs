@@ -74,14 +74,13 @@ namespace TicketManagerProxy
 
 		public uint addTicket(string itemid, out string ticketid, out string key)
 		{
-			if (tickman == null)
-			    createTickMan(url,false);
-			
 			key = null;
 			ticketid = null;
 
 			try
 			{
+				if (tickman == null)
+				    createTickMan(url,false);
 				QSSRESULT res = tickman.addTicket(itemid, out ticketid, out key);
 				if (res == QSSRESULT.E_OK)
 					return s_ok;
@@ -94,12 +93,11 @@ namespace TicketManagerProxy
 
 		public uint getTicketStatus(string ticketid, string key, bool fdelete, out bool status)
 		{
-			if (tickman == null)
-			    createTickMan(url,false);
-			
 			status = false;
 			try
 			{
+				if (tickman == null)
+				    createTickMan(url,false);
 				QSSRESULT res = tickman.getTicketStatus(ticketid, key, fdelete, out status);
 				if (res == QSSRESULT.E_OK)
 					return s_ok;

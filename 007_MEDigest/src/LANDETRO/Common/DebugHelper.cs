@@ -6,8 +6,9 @@ namespace LANDETRO.Common
 	public static class DebugHelper
 	{
 		/// <summary>
-		/// Writes ex.Message together with the failing method and line. TargetSite is preferred
-		/// over the calling method. Frame 1 is the method that called LogError.
+		/// Writes ex.Message together with the failing method and line. TargetSite and the line
+		/// where the exception was thrown are preferred over the calling method. Frame 1 is the
+		/// method that called LogError.
 		/// </summary>
 		public static void LogError(Exception ex, string moduleName)
 		{
@@ -18,7 +19,7 @@ namespace LANDETRO.Common
 			try 
 			{
 				// [0 = current, 1 = parent, 2 = grand parent ...]
-				StackTrace stackTrace = new StackTrace();
+				StackTrace stackTrace = new StackTrace(true);
 				stackFrame = stackTrace.GetFrame(1);
 				method = stackFrame.GetMethod();
 			} 
@@ -36,7 +37,7 @@ namespace LANDETRO.Common
 					strInfo = String.Format("{0}.{1}::{2}", 
 						ex.TargetSite.ReflectedType.FullName,
 						ex.TargetSite.Name,
-						stackFrame.GetFileLineNumber());
+						new StackTrace(ex, true).GetFrame(0).GetFileLineNumber());
 				}
 				else if (method != null)
 				{
