@@ -37,14 +37,16 @@ namespace Tests
 			server = new WebDAVServer(Path.Combine(folder, "dav"), 0, "trainer", "s3cret");
 		}
 
-		/// <summary>Makes the configuration database (training on when enabled) and starts the component as the host does.</summary>
-		void Start(bool enabled, string password = "s3cret", string customFolders = null)
+		/// <summary>Makes the configuration database (training on when enabled, then the sql run) and starts the component as the host does.</summary>
+		void Start(bool enabled, string password = "s3cret", string customFolders = null, string sql = null)
 		{
 			db = TestSupport.CreateDb("004_SelraNixMLMECS/config.sql", Path.Combine(folder, "config.db"),
 				"INSERT INTO domain_list (entry, description) VALUES ('Example.com', '');");
 			TestSupport.Scalar(db, "UPDATE webdav_settings SET url=?, username='trainer', password=?", server.Url + "public", Encode(password));
 			TestSupport.Scalar(db, "UPDATE pf_config SET enabled=1, timeout=30, select_pf=?", enabled ? 3 : 0);
 			TestSupport.Scalar(db, "UPDATE antispam2_spamfilter SET ham_tok_file=?, spam_tok_file=?", Path.Combine(folder, "ham.tok"), Path.Combine(folder, "spam.tok"));
+			if (sql != null)
+				TestSupport.Scalar(db, sql);
 			List<string> settings = new List<string> { "AntispamConfigDbPath", db, "ProductPath", folder, "SuitePath", folder };
 			if (customFolders != null)
 				settings.AddRange(new[] { "WebDAVCustomFol", customFolders });
@@ -149,6 +151,11 @@ namespace Tests
 			Shorten("configtimer");
 		}
 
+		static void CountCertificateHandlers()
+		{
+			AppDomain.CurrentDomain.SetData("handlers", System.Net.ServicePointManager.ServerCertificateValidationCallback.GetInvocationList().Length);
+		}
+
 		[Fact]
 		public void ScanNowMakesTheFoldersFillsTheListsAndTrainsTheFilter()
 		{
@@ -196,11 +203,15 @@ namespace Tests
 			Assert.Equal(new[] { "spam@bad.com\ttFullEntry" }, List("Blacklist"));
 		}
 
-		[Fact]
-		public void TheConfigTimerTakesUpChangedSettings()
+		/// <summary>Settings unreadable at Init (a null domain) leave training off until they are mended.</summary>
+		[Theory]
+		[InlineData(null)]
+		[InlineData("UPDATE webdav_settings SET domain=NULL")]
+		public void TheConfigTimerTakesUpChangedSettings(string sql)
 		{
-			Start(false);
+			Start(false, sql: sql);
 			TestSupport.Scalar(db, "UPDATE pf_config SET select_pf=3");
+			TestSupport.Scalar(db, "UPDATE webdav_settings SET domain=''");
 			domain.DoCallBack(ShortenConfigTimer);
 
 			Until(() => FoldersMade(Root, Subfolders, "Processed"));
@@ -212,8 +223,11 @@ namespace Tests
 		public void TestConfigTellsWhetherTheServerAnswersASearch(string password, bool expected)
 		{
 			Start(false, password);
+			pft.TestConfig();
 
 			Assert.Equal(expected, pft.TestConfig());
+			domain.DoCallBack(CountCertificateHandlers);
+			Assert.Equal(1, domain.GetData("handlers"));
 		}
 
 		[Theory]

@@ -19,7 +19,7 @@ namespace SelraNix.ML.AST.WdPFolders
 		}
 
 		/// <summary>
-		/// Never throws for database errors. On a read failure the settings built so far are
+		/// Never throws for read errors. On a read failure the settings built so far are
 		/// returned, so callers may get defaults with enabled false and select_pf -1.
 		/// </summary>
 		public PFTSettings loadSettings()
@@ -37,7 +37,7 @@ namespace SelraNix.ML.AST.WdPFolders
 				OleDbDataReader dr = cmd.ExecuteReader();
 
 				// Only the first row is used. Read's result is not checked, so an empty table
-				// makes GetString throw, and the catch below returns the defaults.
+				// or a null column makes GetString throw, and the catch below returns the defaults.
 				dr.Read();
 				string url = dr.GetString(dr.GetOrdinal("url"));
 				string user = dr.GetString(dr.GetOrdinal("username"));
@@ -74,7 +74,7 @@ namespace SelraNix.ML.AST.WdPFolders
 
 				cmd.Dispose();
 			}
-			catch(OleDbException ex)
+			catch(Exception ex)
 			{
 				error("Failed to Read Configuration " + ex.Message);
 			}
@@ -90,7 +90,7 @@ namespace SelraNix.ML.AST.WdPFolders
 			{
 				settings.localdomains = localDomains();
 			}
-			catch(OleDbException e)
+			catch(Exception e)
 			{
 				error("Failed to Load Local Domains " + e.Message);
 				settings.localdomains = new ArrayList();
@@ -134,11 +134,18 @@ namespace SelraNix.ML.AST.WdPFolders
 			cmd.Parameters.Add(p1);
 			cmd.Parameters.Add(p2);
 			cmd.Parameters.Add(p3);
-			connection.Open();
-			int result = cmd.ExecuteNonQuery();
-			cmd.Dispose();
-			connection.Close();
-			connection.Dispose();
+			int result;
+			try
+			{
+				connection.Open();
+				result = cmd.ExecuteNonQuery();
+			}
+			finally
+			{
+				cmd.Dispose();
+				connection.Close();
+				connection.Dispose();
+			}
 
 			if( result > 0 )
 				return true;
@@ -153,11 +160,18 @@ namespace SelraNix.ML.AST.WdPFolders
 			cmd.CommandText = "SELECT entry FROM " + tablename + " WHERE entry=?;";
 			OleDbParameter p1 = new OleDbParameter("entry", url);
 			cmd.Parameters.Add(p1);
-			connection.Open();
-			object result = cmd.ExecuteScalar();
-			cmd.Dispose();
-			connection.Close();
-			connection.Dispose();
+			object result;
+			try
+			{
+				connection.Open();
+				result = cmd.ExecuteScalar();
+			}
+			finally
+			{
+				cmd.Dispose();
+				connection.Close();
+				connection.Dispose();
+			}
 			// The match comes from the database's own comparison, but true needs an exact ordinal
 			// string match. An entry equal only by case gives false, so it can be added again.
 			if( result == null || result == System.DBNull.Value )
@@ -198,21 +212,29 @@ namespace SelraNix.ML.AST.WdPFolders
 			OleDbCommand cmd = new OleDbCommand();
 			cmd.Connection = connection;
 			cmd.CommandText = "SELECT * FROM domain_list";
-			connection.Open();
-			OleDbDataReader dr = cmd.ExecuteReader();
-			while( dr.Read() )
+			OleDbDataReader dr = null;
+			try
 			{
-				string entry = dr.GetString(dr.GetOrdinal("entry"));
-				// Domains are lowercased before the duplicate check, so "Example.COM" and
-				// "example.com" are kept once.
-				entry = entry.ToLower();
-				if( !list.Contains(entry) )			//skip duplicate entries
-					list.Add(entry);
+				connection.Open();
+				dr = cmd.ExecuteReader();
+				while( dr.Read() )
+				{
+					string entry = dr.GetString(dr.GetOrdinal("entry"));
+					// Domains are lowercased before the duplicate check, so "Example.COM" and
+					// "example.com" are kept once.
+					entry = entry.ToLower();
+					if( !list.Contains(entry) )			//skip duplicate entries
+						list.Add(entry);
+				}
 			}
-			dr.Dispose();
-			cmd.Dispose();
-			connection.Close();
-			connection.Dispose();
+			finally
+			{
+				if( dr != null )
+					dr.Dispose();
+				cmd.Dispose();
+				connection.Close();
+				connection.Dispose();
+			}
 			return list;
 		}
 

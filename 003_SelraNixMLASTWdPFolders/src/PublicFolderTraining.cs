@@ -166,8 +166,8 @@ namespace SelraNix.ML.AST.WdPFolders
 
             try
             {
-                // Unreadable settings are the only failure that makes Init return false; the
-                // config timer is then never started.
+                // loadSettings gives defaults for unreadable settings; Init returns false only if it
+                // still throws, and the config timer is then never started.
                 settings = configdb.loadSettings();
             }
             catch (Exception _ex)
@@ -1002,6 +1002,7 @@ namespace SelraNix.ML.AST.WdPFolders
             if (start > -1)
             {
                 int end = emailaddr.LastIndexOf('>');
+                if (end < start) end = emailaddr.Length; // no closing bracket: take the rest
                 String addr = emailaddr.Substring(start + 1, end - (start + 1));
                 return addr.ToLowerInvariant();
             }
@@ -1023,7 +1024,8 @@ namespace SelraNix.ML.AST.WdPFolders
             {
                 String domain = "@" + currentSettings.localdomains[i];
 
-                if (wrk.Contains(domain)) return true;
+                // The domain must end there, so "@example.com" does not match "@example.com.evil.org".
+                if (Regex.IsMatch(wrk, Regex.Escape(domain) + @"(?![\w.-])")) return true;
             }
 
             return false;

@@ -29,8 +29,9 @@ namespace SelraNix.ML.AST.WdPFolders
 		// username and password for the connetcion
 		public WebDAV(string exchurl, string username, string password, string domain)
 		{	
-			// Adds a handler to the process-wide callback on every construction. It accepts only
-			// certificates with no policy errors.
+			// Keeps one static handler on the process-wide callback however many instances are made.
+			// It accepts only certificates with no policy errors.
+			ServicePointManager.ServerCertificateValidationCallback -= CheckCert;
 			ServicePointManager.ServerCertificateValidationCallback += new System.Net.Security.RemoteCertificateValidationCallback(CheckCert);
 			
 			// The root must end in '/' because CreateFolder appends relative paths directly to it.
@@ -97,9 +98,15 @@ namespace SelraNix.ML.AST.WdPFolders
 			Stream stmResponse = myResponse.GetResponseStream();
 			
 			resultDocument = new XmlDocument();
-			resultDocument.Load(stmResponse);
-			stmResponse.Close();
-			myResponse.Close();
+			try
+			{
+				resultDocument.Load(stmResponse);
+			}
+			finally
+			{
+				stmResponse.Close();
+				myResponse.Close();
+			}
 			
 			return resultDocument;
 		}
@@ -180,20 +187,25 @@ namespace SelraNix.ML.AST.WdPFolders
 			
 			int count = 1;
 			byte[] buf = new byte[5120];
-			while(count > 0)
+			try
 			{
-				count = inStrm.Read(buf,0,buf.Length);
-				// The final zero-length read writes nothing. The caller's stream must be writable
-				// and seekable.
-				strm.Write(buf,0,count);			
+				while(count > 0)
+				{
+					count = inStrm.Read(buf,0,buf.Length);
+					// The final zero-length read writes nothing. The caller's stream must be writable
+					// and seekable.
+					strm.Write(buf,0,count);			
+				}
 			}
-
-			inStrm.Close();
-			response.Close();
+			finally
+			{
+				inStrm.Close();
+				response.Close();
+			}
 			strm.Seek   ( 0,System.IO.SeekOrigin.Begin );
 		}
 
-		protected bool CheckCert(object sender, X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
+		protected static bool CheckCert(object sender, X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
 		{
 			return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
 		}
