@@ -3,6 +3,7 @@ using System.Collections;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using System.Text;
 using Microsoft.Win32;
@@ -82,6 +83,16 @@ namespace Tests
 		static string At(DateTime t)
 		{
 			return t.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+		}
+
+		[DllImport("libc")]
+		static extern int readlink(string path, byte[] buffer, int size);
+
+		/// <summary>Whether this process holds the file open.</summary>
+		static bool IsOpen(string file)
+		{
+			byte[] buffer = new byte[4096];
+			return Directory.GetFiles("/proc/self/fd").Any(fd => Encoding.UTF8.GetString(buffer, 0, Math.Max(0, readlink(fd, buffer, buffer.Length))) == file);
 		}
 
 		/// <summary>Rows for UseReports: the SQL, then its values.</summary>
@@ -173,6 +184,7 @@ namespace Tests
 		[InlineData("1b a@x>b@x <1> One 10:00-10:01 Whitelisted", "1|2|G1|3|2026-12-14 10:01:00|Whitelisted", "1|1|G1|1|2026-12-14 10:00:00|a@x|b@x|<1>|One")]
 		// An SMTP entry is complete only when blocked; a full transfer after it keeps the SMTP received time.
 		[InlineData("1b a@x>b@x   10:00-10:01 Blocked", "5|1|G1|1|2026-12-14 10:00:00|a@x|b@x", "5|2|G1|2|2026-12-14 10:01:00|Blocked")]
+		[InlineData("1b a@x>b@x   10:00-10:01 Blocked", "5|2|G1|2|2026-12-14 10:01:00|Blocked", "5|1|G1|1|2026-12-14 10:00:00|a@x|b@x")]
 		[InlineData("", "5|1|G1|1|2026-12-14 10:00:00|a@x|b@x", "5|2|G1|1|2026-12-14 10:01:00|Passed")]
 		[InlineData("1b a@x>b@x <1> One 10:00-10:02 Delivered", "5|1|G1|1|2026-12-14 10:00:00|a@x|b@x", "1|1|G1|1|2026-12-14 10:01:00|a@x|b@x|<1>|One",
 			"1|2|G1|1|2026-12-14 10:02:00|Delivered")]
@@ -187,6 +199,15 @@ namespace Tests
 			bool reset;
 
 			Assert.Equal(expected, Describe(Plugin().getMTAlogging(out reset)));
+		}
+
+		[Fact]
+		public void AnOutboundTransferStaysOutboundWhenProcessedFirst()
+		{
+			File.WriteAllText(MtaLog, Lines("2|2|G1|1|2026-12-14 10:02:00|Sent", "2|1|G1|1|2026-12-14 10:01:00|a@x|b@y|<1>|One"), Encoding.Unicode);
+			bool reset;
+
+			Assert.Equal(LogEntryMessageDirection.Outbound, ((MTALogEntry)Plugin().getMTAlogging(out reset)[0]).MessageDirection);
 		}
 
 		[Fact]
@@ -226,6 +247,7 @@ namespace Tests
 			Assert.Equal(new[] { 1, 0, 0 }, plugin.getEmailsCounts(FilterDurationType.Today));
 
 			plugin.CloseDB();
+			Assert.False(IsOpen(Path.Combine(folder, "second.db")));
 			Assert.Equal(new[] { 0, 0, 0 }, plugin.getEmailsCounts(FilterDurationType.Today));
 			Assert.Empty(plugin.getInboundEmails(FilterDurationType.Today));
 			Assert.Empty(plugin.getOutboundEmails(FilterDurationType.Today));

@@ -72,10 +72,11 @@ namespace SelraNix.ML.MEDashBoardPlugin {
                 // The unboxing cast needs the provider to return COUNT(*) as Int32. Any other type
                 // throws InvalidCastException.
                 int count = (int)dataCommand.ExecuteScalar();
-                // A log_as row counts as inbound only when bit 9 of action_id is clear. (action_id
-                // / 512) Mod 2 isolates that bit: 512 gives 1 and is excluded, while 1024 gives 2
-                // Mod 2 = 0 and is included. Module 9 is always left out.
-                dataCommand.CommandText = "SELECT COUNT(*) FROM log_as WHERE date>= ? AND module_id<>9 AND ((action_id / " + (1 << 9).ToString() + ") Mod 2)=0";
+                // A log_as row counts as inbound only when bit 9 of action_id is clear. Jet's "/"
+                // divides in floating point, so the bit is read in whole numbers: action_id Mod 1024
+                // is below 512 exactly when bit 9 is clear (512 and 1023 are excluded, 1024 is
+                // included). Module 9 is always left out.
+                dataCommand.CommandText = "SELECT COUNT(*) FROM log_as WHERE date>= ? AND module_id<>9 AND (action_id Mod " + (1 << 10).ToString() + ")<" + (1 << 9).ToString();
                 return count + (int)dataCommand.ExecuteScalar(); ;
             }
         }
@@ -179,7 +180,7 @@ namespace SelraNix.ML.MEDashBoardPlugin {
                 reader.Close();
                 // The first reader is closed before the same command runs again on the shared
                 // connection. The filter matches the inbound rule used for the count.
-                dataCommand.CommandText = "SELECT date FROM log_as WHERE date >= ? AND module_id <> 9 AND ((action_id / " + (1 << 9).ToString() + ") Mod 2)=0";
+                dataCommand.CommandText = "SELECT date FROM log_as WHERE date >= ? AND module_id <> 9 AND (action_id Mod " + (1 << 10).ToString() + ")<" + (1 << 9).ToString();
                 reader = dataCommand.ExecuteReader();
                 while (reader.Read())
                 {

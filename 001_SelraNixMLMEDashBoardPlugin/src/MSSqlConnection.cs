@@ -49,12 +49,13 @@ namespace SelraNix.ML.MEDashBoardPlugin
 		}
 
 		/// <summary>
-		/// Only sets the flag; the SqlConnection itself stays open.
+		/// Closes the SqlConnection and sets the flag.
 		/// </summary>
 		public void Close()
 		{
 			// Set flag so destructor does not try closing again
 			closed = true;
+			connection.Close();
 		}
 			
 		public int getInboundEmailCount(FilterDurationType duration)

@@ -18,8 +18,8 @@ namespace SelraNix.ML.MEDashBoardPlugin
         // these are initialized just so the compiler doesn't complain
         private LogEntryMessageType m_message_type = LogEntryMessageType.Information;
 
-        // this field is set in the 2nd log entry and so at some point
-        // it can contain an undefined value
+        // this field holds the type of the processed log entry, whether
+        // it comes first or 2nd
         private LogEntryMessageType m_message_type2 = LogEntryMessageType.Information;
 
         private LogEntryMessageDirection m_message_direction = LogEntryMessageDirection.Inbound;
@@ -154,6 +154,12 @@ namespace SelraNix.ML.MEDashBoardPlugin
                     throw new Exception("invalid message type (" + values[3] + ")");
                 }
 
+                // a processed entry that comes first holds the type a 2nd processed entry would give
+                if (values[1] == "2")
+                {
+                    m_message_type2 = m_message_type;
+                }
+
                 if (engineid == 5)
                 {
                     m_engineid = LogEntryEngineID.SMTP;
@@ -215,6 +221,7 @@ namespace SelraNix.ML.MEDashBoardPlugin
                     {
                         m_engineid = LogEntryEngineID.TRNS;
                         m_received_full = true;
+                        m_message_direction = (engineid == 1) ? LogEntryMessageDirection.Inbound : LogEntryMessageDirection.Outbound;
                         m_msgid = values[7];
                         m_subject = values[8];
 

@@ -127,6 +127,19 @@ namespace SelraNix.ML.MEDashBoardPlugin
                             continue;
                         }
 
+                        if (sr_transaction.EndOfStream)
+                        {
+                            // a last line without its newline is still being written:
+                            // leave the file position at its start and read it next time
+                            fs.Seek(-2, SeekOrigin.Current);
+                            if (fs.ReadByte() != '\n')
+                            {
+                                fs.Seek(-1 - 2 * szTransaction.Length, SeekOrigin.Current);
+                                break;
+                            }
+                            fs.Seek(1, SeekOrigin.Current);
+                        }
+
                         Guid uid = MTALogEntry.getGuid(szTransaction, ref status);
 
                         if (uid == Guid.Empty)

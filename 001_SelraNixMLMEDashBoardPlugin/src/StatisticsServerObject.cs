@@ -243,7 +243,8 @@ namespace SelraNix.ML.MEDashBoardPlugin
         
 		public void Close()
 		{
-			m_dbconnection.Close();
+			if(m_dbconnection!=null)
+				m_dbconnection.Close();
 		}
 		
 		string get_service_status_localized_string(ServiceControllerStatus i)
@@ -377,8 +378,8 @@ namespace SelraNix.ML.MEDashBoardPlugin
 			int[] ec=new int[3];
 			ec[0]=ec[1]=ec[2]=0;
 
-			// Every database call takes this lock, so OpenDB and CloseDB racing a query could
-			// still swap the connection outside it.
+			// Every database call takes this lock, OpenDB and CloseDB too, so the connection is
+			// not swapped mid-query.
 			lock(this.critical_section_dbconnection)
 			{
 				if(m_dbconnection!=null)
@@ -432,12 +433,14 @@ namespace SelraNix.ML.MEDashBoardPlugin
 
 		public void OpenDB()
 		{
-			this.open_database();
+			lock(this.critical_section_dbconnection)
+				this.open_database();
 		}
 
 		public void CloseDB()
 		{
-			this.close_database();
+			lock(this.critical_section_dbconnection)
+				this.close_database();
 		}
 
 		public int[] getOutboundEmails(FilterDurationType Duration)

@@ -62,6 +62,12 @@ namespace System.Data.SqlClient
 			sqlite = new SqliteConnection("Data Source=" + Path.Combine(sb.DataSource, sb.InitialCatalog) + ";FailIfMissing=True");
 			sqlite.Open();
 		}
+
+		public void Close()
+		{
+			if (sqlite != null)
+				sqlite.Close();
+		}
 	}
 
 	internal class SqlParameter
