@@ -130,7 +130,7 @@ namespace SelraNix.ML.MEDashBoardPlugin
                         if (sr_transaction.EndOfStream)
                         {
                             // a last line without its newline is still being written:
-                            // leave the file position at its start and read it next time
+                            // leave the file position at the newline before it and read it whole next time
                             fs.Seek(-2, SeekOrigin.Current);
                             if (fs.ReadByte() != '\n')
                             {
