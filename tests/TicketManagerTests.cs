@@ -61,10 +61,10 @@ namespace Tests
 			return TestSupport.Scalar(db, sql);
 		}
 
-		string AddTicket()
+		string AddTicket(string item = "item")
 		{
 			string id, key;
-			Assert.Equal(QSSRESULT.OK, tm.AddTicket("item", out id, out key));
+			Assert.Equal(QSSRESULT.OK, tm.AddTicket(item, out id, out key));
 			return id + " " + key;
 		}
 
@@ -193,6 +193,34 @@ namespace Tests
 			Assert.Equal(new FileInfo(db + ".new").Length, new FileInfo(db).Length);
 			Assert.True(Status(ticket));
 			File.Delete(dated + "(2)");
+		}
+
+		[Fact]
+		public void AFailedCompactionKeepsTheActiveDatabase()
+		{
+			Start();
+			string ticket = AddTicket();
+			// The compacted copy cannot be written where a folder has its name.
+			Directory.CreateDirectory(db + ".new");
+			using (FileStream fs = new FileStream(db, FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
+				fs.SetLength(1900000000L);
+
+			tm.Fire("tickmanDal", "onMaintenanceInterval");
+			Assert.True(Status(ticket));
+			Assert.Equal(1900000000L, new FileInfo(db).Length);
+		}
+
+		[Fact]
+		public void AFailedInsertIsRolledBackAndLaterTicketsAreStored()
+		{
+			Scalar("CREATE UNIQUE INDEX one_per_item ON ticketstore (tick_itemid)");
+			Start();
+			AddTicket();
+			string id, key;
+			Assert.Equal(QSSRESULT.FAIL, tm.AddTicket("item", out id, out key));
+			Assert.Equal("", id);
+			AddTicket("other");
+			Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM ticketstore"));
 		}
 
 		[Fact]

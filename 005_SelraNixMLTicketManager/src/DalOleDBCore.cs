@@ -403,11 +403,19 @@ namespace SelraNix.ML.TicketManager
                 lock (m_connection)
                 {
                     // All rows in the set are inserted in one transaction. If Update throws, the
-                    // transaction is neither committed nor rolled back here.
+                    // transaction is rolled back and the exception passed on.
                     oleDBTransaction = m_connection.BeginTransaction();
-                    dataAdapter.InsertCommand.Transaction = oleDBTransaction;
-                    dataAdapter.Update(dsTicketManager);
-                    oleDBTransaction.Commit();
+                    try
+                    {
+                        dataAdapter.InsertCommand.Transaction = oleDBTransaction;
+                        dataAdapter.Update(dsTicketManager);
+                        oleDBTransaction.Commit();
+                    }
+                    catch
+                    {
+                        oleDBTransaction.Rollback();
+                        throw;
+                    }
                 }
             }
             finally
@@ -489,6 +497,7 @@ namespace SelraNix.ML.TicketManager
                             Trace.WriteLine("Opening fresh connection...FAILED!!!");
                             m_connection = null;
                         }
+                        m_skipRollback = true;
                         return;
                     }
 
@@ -563,14 +572,14 @@ namespace SelraNix.ML.TicketManager
                 }
                 finally
                 {
-                    if (!m_skipRollback)
+                    if (!m_skipRollback && evtCode == 1)
                     {
                         //This code creates a backup copy of the database, prior to installing the compacted database.
                         FileInfo fi = new FileInfo(fn);
 
-                        // The dated copy and the install of the .new file happen only when the
-                        // active file is over this size. Below it, the file at fn is reopened as
-                        // it is.
+                        // The dated copy and the install of the .new file happen only after the job
+                        // succeeded and when the active file is over this size. Otherwise the file
+                        // at fn is reopened as it is.
                         if (fi.Length > 1825361100.8)
                         {
                             DateTime now = DateTime.Now;
@@ -812,6 +821,7 @@ namespace SelraNix.ML.TicketManager
             }
             finally
             {
+                command.Dispose();
                 m_connection_rwl.ReleaseReaderLock();
             }
 

@@ -143,6 +143,12 @@ namespace SelraNix.ML.TicketManager
                 tickmanDal.waitWriteClearance();
                 ret = tickmanDal.getTMTime(out insTime);
             }
+            if (ret != QSSRESULT.OK)
+            {
+                ticketid = "";
+                key = "";
+                return ret;
+            }
 
             // Id and key are independent GUIDs, so knowing the id does not reveal the key.
             ticketid = Guid.NewGuid().ToString();
