@@ -7,7 +7,7 @@
 
 # makedb DB SCHEMA: creates the database from the schema script unless it is there
 makedb() { [ -f "$1" ] || python3 -c 'import sqlite3,sys; sqlite3.connect(sys.argv[1]).executescript(open(sys.argv[2]).read())' "$1" "$2"; }
-makedb "$run/config.db" "$root/004_SelraNixMLMECS/config.sql"
+makedb "$run/config.db" "$root/SelraNix.ML.MECS/config.sql"
 printf '[registrykey]\nantispamkey=SOFTWARE\\SelraNix\\AntiSpam\n' > "$run/registrykey.ini"
 # The dashboard plug-in reads the product key's name beside itself and the application path from it.
 printf '[registrykey]\nusekey=SOFTWARE\\SelraNix\\AntiSpam\n' > "$bin/registrykey.ini"

@@ -9,7 +9,7 @@ mkdir -p "$run/temp" "$run/data"
 dotnet build -v q "$root/examples/ServiceHost/ServiceHost.csproj" >/dev/null
 
 . "$root/examples/prepare-run.sh"
-makedb "$run/data/ticketmgr.mdb" "$root/005_SelraNixMLTicketManager/ticketmgr.sql"
+makedb "$run/data/ticketmgr.mdb" "$root/SelraNix.ML.TicketManager/ticketmgr.sql"
 
 cd "$run"
 MONO_IOMAP=all MONO_REGISTRY_PATH="$run/registry" exec mono "$bin/ServiceHost.exe"

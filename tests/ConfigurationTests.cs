@@ -42,7 +42,7 @@ INSERT INTO plugingroupmembership VALUES (42, 7);";
 
 		public ConfigurationTests()
 		{
-			db = TestSupport.CreateDb("004_SelraNixMLMECS/config.sql", Path.Combine(folder, "config.db"), Seed);
+			db = TestSupport.CreateDb("SelraNix.ML.MECS/config.sql", Path.Combine(folder, "config.db"), Seed);
 			string key = @"SOFTWARE\Tests\" + Path.GetFileName(folder);
 			File.WriteAllText(Path.Combine(folder, "registrykey.ini"), "[registrykey]\nantispamkey=" + key + "\n");
 			using (RegistryKey engcfg = Registry.LocalMachine.CreateSubKey(key + @"\Engines\ENGCFG"))

@@ -32,7 +32,7 @@ namespace Tests
 			SetValue(PluginKey, "Path", folder);
 			SetValue(PluginKey + @"\config", "language", "english");
 			Directory.CreateDirectory(Path.Combine(folder, "GFIMON"));
-			configDb = TestSupport.CreateDb("004_SelraNixMLMECS/config.sql", Path.Combine(folder, "config.db"));
+			configDb = TestSupport.CreateDb("SelraNix.ML.MECS/config.sql", Path.Combine(folder, "config.db"));
 			string antispamKey = @"SOFTWARE\Tests\DashboardConfig\" + Path.GetFileName(folder);
 			File.WriteAllText(Path.Combine(folder, "registrykey.ini"), "[registrykey]\nantispamkey=" + antispamKey + "\n");
 			refreshKey = antispamKey + @"\Engines\ENGCFG";
@@ -74,7 +74,7 @@ namespace Tests
 		/// <summary>A reporting log database (backend 0: Access file, 1: SQL Server database in this folder) that DLE id 1 names.</summary>
 		void UseReports(int backend, string file, params object[][] rows)
 		{
-			string db = TestSupport.CreateDb("001_SelraNixMLMEDashBoardPlugin/reportslog.sql", Path.Combine(folder, file));
+			string db = TestSupport.CreateDb("SelraNix.ML.MEDashBoardPlugin/reportslog.sql", Path.Combine(folder, file));
 			foreach (object[] row in rows)
 				TestSupport.Scalar(db, (string)row[0], row.Skip(1).ToArray());
 			Configure("UPDATE dledb SET dbbackend=?, dbpath=?, dbserver=?, dbdatabase=? WHERE id=1", backend, db, folder, file);

@@ -34,7 +34,7 @@ namespace Tests
 			// The known users of the reports.dll stand-in, beside it.
 			File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "knownusers.txt"), "a@example.com\nb@example.com\nc@example.com\n");
 			string folder = TestSupport.NewFolder();
-			string db = TestSupport.CreateDb("004_SelraNixMLMECS/config.sql", Path.Combine(folder, "config.db"));
+			string db = TestSupport.CreateDb("SelraNix.ML.MECS/config.sql", Path.Combine(folder, "config.db"));
 			TestSupport.Scalar(db, "INSERT INTO administrator VALUES (?)", Admin);
 			seed(db);
 			string outbox = Path.Combine(folder, "outbox");

@@ -40,7 +40,7 @@ namespace Tests
 		/// <summary>Makes the configuration database (training on when enabled, then the sql run) and starts the component as the host does.</summary>
 		void Start(bool enabled, string password = "s3cret", string customFolders = null, string sql = null)
 		{
-			db = TestSupport.CreateDb("004_SelraNixMLMECS/config.sql", Path.Combine(folder, "config.db"),
+			db = TestSupport.CreateDb("SelraNix.ML.MECS/config.sql", Path.Combine(folder, "config.db"),
 				"INSERT INTO domain_list (entry, description) VALUES ('Example.com', '');");
 			TestSupport.Scalar(db, "UPDATE webdav_settings SET url=?, username='trainer', password=?", server.Url + "public", Encode(password));
 			TestSupport.Scalar(db, "UPDATE pf_config SET enabled=1, timeout=30, select_pf=?", enabled ? 3 : 0);

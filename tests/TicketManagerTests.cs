@@ -31,7 +31,7 @@ namespace Tests
 		public TicketManagerTests()
 		{
 			Directory.CreateDirectory(Path.Combine(folder, "data"));
-			db = TestSupport.CreateDb("005_SelraNixMLTicketManager/ticketmgr.sql", Path.Combine(folder, "data", "ticketmgr.mdb"));
+			db = TestSupport.CreateDb("SelraNix.ML.TicketManager/ticketmgr.sql", Path.Combine(folder, "data", "ticketmgr.mdb"));
 		}
 
 		public void Dispose()

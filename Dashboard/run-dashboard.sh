@@ -8,9 +8,9 @@
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 run=${RUN:-$root/examples/run}
-bin=$root/002_Dashboard/bin/Debug
+bin=$root/Dashboard/bin/Debug
 mkdir -p "$run/GFIMON"
-dotnet build -v q "$root/002_Dashboard/Dashboard.csproj" >/dev/null
+dotnet build -v q "$root/Dashboard/Dashboard.csproj" >/dev/null
 
 . "$root/examples/prepare-run.sh"
 
