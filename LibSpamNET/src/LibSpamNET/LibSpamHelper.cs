@@ -73,9 +73,7 @@ namespace LibSpamNET
 			IntPtr p = Marshal.StringToHGlobalAnsi(tokens);
 			uint length = ((uint)tokens.Length);
 			sbyte* sp = (sbyte*)(void*)p;
-			// The ham overloads pass a pointer 48 bytes past lsnative, while the spam overloads
-			// pass lsnative itself.
-			LibSpam.cpp_extract_tokens_from_message((LibSpam.CSpamFilter*)((byte*)lsnative + 48), sp, length);
+			LibSpam.cpp_extract_tokens_from_message(&lsnative->ham, sp, length);
 
 			Marshal.FreeHGlobal(p);
 
@@ -98,7 +96,7 @@ namespace LibSpamNET
 			sbyte* sp = (sbyte*)(void*)p;
 			// The length comes from lstrlenA on the ANSI copy, so the text stops at the first null
 			// character.
-			LibSpam.cpp_extract_tokens_from_message((LibSpam.CSpamFilter*)((byte*)lsnative + 48), sp, (uint)LibSpam.lstrlenA(sp));
+			LibSpam.cpp_extract_tokens_from_message(&lsnative->ham, sp, (uint)LibSpam.lstrlenA(sp));
 			Marshal.FreeHGlobal(p);
 		}
 
@@ -116,7 +114,7 @@ namespace LibSpamNET
 			IntPtr p = Marshal.StringToHGlobalAnsi(tokens);
 			uint length = ((uint)tokens.Length);
 			sbyte* sp = (sbyte*)(void*)p;
-			LibSpam.cpp_extract_tokens_from_message((LibSpam.CSpamFilter*)lsnative, sp, length);
+			LibSpam.cpp_extract_tokens_from_message(&lsnative->spam, sp, length);
 
 			Marshal.FreeHGlobal(p);
 
@@ -136,25 +134,25 @@ namespace LibSpamNET
 		{
 			IntPtr p = Marshal.StringToHGlobalAnsi(msg);
 			sbyte* sp = (sbyte*)(void*)p;
-			LibSpam.cpp_extract_tokens_from_message((LibSpam.CSpamFilter*)lsnative, sp, (uint)LibSpam.lstrlenA(sp));
+			LibSpam.cpp_extract_tokens_from_message(&lsnative->spam, sp, (uint)LibSpam.lstrlenA(sp));
 
 			Marshal.FreeHGlobal(p);
 		}
 
 		private int GetSubjectSize(string subject)
 		{
-			int words = 0;
+			int spaces = 0;
 			// Spaces are counted, not words. After Trim, "a  b" still counts 2, because each space
 			// in a run counts.
 			for (int i = 0; i < subject.Length; i++)
 				if (subject[i].Equals(' '))
-					words++;
+					spaces++;
 
-			if (words >= 5)
+			if (spaces >= 5)
 				return 5;
-			else if (words >= 3)
+			else if (spaces >= 3)
 				return 3;
-			else if (words > 0)
+			else if (spaces > 0)
 				return 1;
 			else
 				return 0;

@@ -31,13 +31,13 @@ namespace LibSpamNET
 		// extracts HAM tokens of the whole message; they reach the token files at the next flush
 		public void extractHAMTokens(Stream email)
 		{
-			extractTokens((LibSpam.CSpamFilter*)((byte*)lsnative + 48), email);
+			extractTokens(&lsnative->ham, email);
 		}
 
 		// extracts SPAM tokens of the whole message; they reach the token files at the next flush
 		public void extractSPAMTokens(Stream email)
 		{
-			extractTokens((LibSpam.CSpamFilter*)lsnative, email);
+			extractTokens(&lsnative->spam, email);
 		}
 
 		private void extractTokens(LibSpam.CSpamFilter* filter, Stream email)

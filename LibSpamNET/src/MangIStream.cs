@@ -39,7 +39,7 @@ public class MangIStream : IStream, IDisposable
         if (origStream == null)
             throw new ObjectDisposedException("Stream already disposed");
 
-        if (pcbWritten == new IntPtr(0))
+        if (pcbWritten == IntPtr.Zero)
             origStream.Write(pv, 0, cb);
         else
         {
@@ -78,23 +78,23 @@ public class MangIStream : IStream, IDisposable
 
         // The whole range is buffered in one array, so cb must fit in an int.
         int toRead = (int)cb;
-        byte [] a = new byte[toRead];
+        byte [] buffer = new byte[toRead];
         // A four-byte unmanaged slot receives the destination's written count. The same count is
         // reported for both the read and written totals.
-        unSafeIntPtr = Marshal.AllocHGlobal(Marshal.SizeOf((int)0));
+        unSafeIntPtr = Marshal.AllocHGlobal(Marshal.SizeOf(0));
         try
         {
-            int read = origStream.Read(a, 0, (int)toRead);
-            pstm.Write(a, read, unSafeIntPtr);
+            int read = origStream.Read(buffer, 0, toRead);
+            pstm.Write(buffer, read, unSafeIntPtr);
             int written = Marshal.ReadInt32(unSafeIntPtr);
 
             if (pcbRead != IntPtr.Zero)
             {
-                Marshal.WriteInt64(pcbRead, (long)written);
+                Marshal.WriteInt64(pcbRead, written);
             }
             if (pcbWritten != IntPtr.Zero)
             {
-                Marshal.WriteInt64(pcbWritten, (long)written);
+                Marshal.WriteInt64(pcbWritten, written);
             }
         }
         finally
