@@ -1,4 +1,4 @@
-// Example caller of the ticket manager proxy (008) against the running example host: for each
+// Example caller of the ticket manager proxy (TicketManagerProxy) against the running example host: for each
 // URL given (tcp://127.0.0.1:<RemotingPort>/TicketManager, ipc://<IpcPortName>/TicketManager) it
 // adds a ticket and checks it as a caller of the library would.
 using System;

@@ -1,4 +1,4 @@
-// Stand-in for SQL Server behind the System.Data.SqlClient members that 001's MSSql backend calls
+// Stand-in for SQL Server behind the System.Data.SqlClient members that the dashboard plug-in's MSSql backend calls
 // (compiled into the part as internal classes, so they win over System.Data's). They hand on to
 // Mono.Data.Sqlite: the connection string's server (Data Source) names a folder on this machine and
 // its database (Initial Catalog) an existing SQLite file in it; user and password are not checked.

@@ -1,4 +1,4 @@
-// Stand-in for the Exchange server's WebDAV access to public folders (used by 003's
+// Stand-in for the Exchange server's WebDAV access to public folders (used by
 // PublicFolderTraining): an HttpListener server on 127.0.0.1 over a folder tree, whose folders are
 // the public folders and whose .eml files are the items. It answers SEARCH with the items or the
 // sub-folders of the folder in the query's FROM and the properties the query selects (DAV:,
