@@ -1758,8 +1758,7 @@ namespace SelraNix.ML.MECS
 						{
 							while(rdr.Read())
 							{
-								string tmpstr = rdr.GetString(0) + "@" + rdr.GetString(1);
-								list.Add(tmpstr);
+								list.Add(rdr.GetString(0) + "@" + rdr.GetString(1));
 							}
 						}
 					}
@@ -1836,10 +1835,10 @@ namespace SelraNix.ML.MECS
 				
 						for (int i = 0; i < domains.Count; i++)
 						{
-							object[] obj = new object[3];
-							obj[1] = domains[i];
-							obj[2] = String.Empty;
-							myDataSet.Tables["domain_list"].Rows.Add(obj);
+							object[] rowValues = new object[3];
+							rowValues[1] = domains[i];
+							rowValues[2] = String.Empty;
+							myDataSet.Tables["domain_list"].Rows.Add(rowValues);
 						}
 
 						myDataAdapter.Update(myDataSet, "domain_list");			
@@ -1853,7 +1852,7 @@ namespace SelraNix.ML.MECS
 		}
 
 		//SetPerimeterIPsList
-		public void SetPerimeterIPsList(ArrayList domains)
+		public void SetPerimeterIPsList(ArrayList ips)
 		{
 			Trace.WriteLine("SetPerimeterIPsList()", CATEGORY);
 			
@@ -1913,12 +1912,12 @@ namespace SelraNix.ML.MECS
 						foreach(DataRow currentRow in myDataSet.Tables["perimetersmtpservers"].Rows)
 							currentRow.Delete();
 				
-						for (int i = 0; i < domains.Count; i++)
+						for (int i = 0; i < ips.Count; i++)
 						{
-							object[] obj = new object[3];
-							obj[1] = domains[i];
-							obj[2] = String.Empty;
-							myDataSet.Tables["perimetersmtpservers"].Rows.Add(obj);
+							object[] rowValues = new object[3];
+							rowValues[1] = ips[i];
+							rowValues[2] = String.Empty;
+							myDataSet.Tables["perimetersmtpservers"].Rows.Add(rowValues);
 						}
 
 						myDataAdapter.Update(myDataSet, "perimetersmtpservers");			
@@ -1974,7 +1973,7 @@ namespace SelraNix.ML.MECS
 		}
 		
 		//SetSMTPReplayFolder
-		public void SetSMTPReplayFolder(string pickupfolder)
+		public void SetSMTPReplayFolder(string replayfolder)
 		{
 			Trace.WriteLine("SetSMTPReplayFolder()", CATEGORY);
 
@@ -2003,7 +2002,7 @@ namespace SelraNix.ML.MECS
 				
 						DataRow row = myDataSet.Tables["tb_general"].Rows[0];
 
-						row["replaydirectorypath"] = pickupfolder;
+						row["replaydirectorypath"] = replayfolder;
 				
 						myDataAdapter.Update(myDataSet, "tb_general");				
 					}
@@ -3020,10 +3019,10 @@ namespace SelraNix.ML.MECS
 						foreach(DataRow currentRow in myDataSet.Tables["dns_server"].Rows)
 							currentRow.Delete();
 				
-						object[] obj = new object[3];
-						obj[1] = dns.Name;
-						obj[2] = Convert.ToInt32(dns.Use_Default);
-						myDataSet.Tables["dns_server"].Rows.Add(obj);
+						object[] rowValues = new object[3];
+						rowValues[1] = dns.Name;
+						rowValues[2] = Convert.ToInt32(dns.Use_Default);
+						myDataSet.Tables["dns_server"].Rows.Add(rowValues);
 
 						myDataAdapter.Update(myDataSet, "dns_server");			
 					}
@@ -3285,7 +3284,7 @@ namespace SelraNix.ML.MECS
 				
 						DataRow row = myDataSet.Tables["quarantine"].Rows[0];
 
-						row["siteid"] = Convert.ToInt32(iSiteId);
+						row["siteid"] = iSiteId;
 				
 						myDataAdapter.Update(myDataSet, "quarantine");
 					}
@@ -3399,8 +3398,7 @@ namespace SelraNix.ML.MECS
 					if (val == null) {
 						return 0;
 					}
-					var tmp = (uint)((int)val);
-					return tmp;
+					return (uint)((int)val);
 				}
 			} catch (Exception ex) {
 				Trace.WriteLine("ERROR:[read_refresh] " + ex, CATEGORY);
@@ -3994,7 +3992,7 @@ namespace SelraNix.ML.MECS
 					{
 						if(rdr.Read())
 						{
-							enabled = rdr.GetInt32(0) == 1 ? true : false;
+							enabled = rdr.GetInt32(0) == 1;
 						}
 					}
 				}
