@@ -154,15 +154,15 @@ namespace MEDigest
 
             using (DataAdapter da = GetDataAdapter(sqlProcess))
             {
-                using (DataSet dsTest = new DataSet())
+                using (DataSet dsResult = new DataSet())
                 {
-                    da.Fill(dsTest);
+                    da.Fill(dsResult);
 
-                    if (dsTest.Tables[0].Rows.Count > 0)
+                    if (dsResult.Tables[0].Rows.Count > 0)
                     {
-                        for (Int32 i = 0; i < dsTest.Tables[0].Rows.Count; i++)
+                        for (Int32 i = 0; i < dsResult.Tables[0].Rows.Count; i++)
                         {
-                            DataRow dr = dsTest.Tables[0].Rows[i];
+                            DataRow dr = dsResult.Tables[0].Rows[i];
                             // If several rows come back, only the last row's Total is kept.
                             userDigest.Totals.PROCESSED = Convert.ToInt32(dr["Total"]);
                         }
@@ -175,15 +175,15 @@ namespace MEDigest
 
             using (DataAdapter da = GetDataAdapter(sqlProcess))
             {
-                using (DataSet dsTest = new DataSet())
+                using (DataSet dsResult = new DataSet())
                 {
-                    da.Fill(dsTest);
+                    da.Fill(dsResult);
 
-                    if (dsTest.Tables[0].Rows.Count > 0)
+                    if (dsResult.Tables[0].Rows.Count > 0)
                     {
-                        for (Int32 i = 0; i < dsTest.Tables[0].Rows.Count; i++)
+                        for (Int32 i = 0; i < dsResult.Tables[0].Rows.Count; i++)
                         {
-                            DataRow dr = dsTest.Tables[0].Rows[i];
+                            DataRow dr = dsResult.Tables[0].Rows[i];
 
                             Int32 spoofedCount = Convert.ToInt32(dr["Total"]);
 
@@ -231,15 +231,15 @@ namespace MEDigest
 
             using (DataAdapter da = GetDataAdapter(sp))
             {
-                using (DataSet dsTest = new DataSet())
+                using (DataSet dsResult = new DataSet())
                 {
-                    da.Fill(dsTest);
+                    da.Fill(dsResult);
                 
-                    if (dsTest.Tables[0].Rows.Count > 0)
+                    if (dsResult.Tables[0].Rows.Count > 0)
                     {
-                        for (Int32 i = 0; i < dsTest.Tables[0].Rows.Count; i++)
+                        for (Int32 i = 0; i < dsResult.Tables[0].Rows.Count; i++)
                         {
-                            DataRow dr = dsTest.Tables[0].Rows[i];
+                            DataRow dr = dsResult.Tables[0].Rows[i];
                             
                             /*totalSpam field is the total spam per user*/
                             totalSpam += Convert.ToInt32(dr["Total"]);
@@ -472,15 +472,15 @@ namespace MEDigest
             
             using (DataAdapter da = GetDataAdapter(sp))
             {
-                using (DataSet dsTest = new DataSet())
+                using (DataSet dsResult = new DataSet())
                 {
-                    da.Fill(dsTest);
+                    da.Fill(dsResult);
 
-                    if (dsTest.Tables[0].Rows.Count > 0)
+                    if (dsResult.Tables[0].Rows.Count > 0)
                     {
-                        for (Int32 i = 0; i < dsTest.Tables[0].Rows.Count; i++)
+                        for (Int32 i = 0; i < dsResult.Tables[0].Rows.Count; i++)
                         {
-                            DataRow dr = dsTest.Tables[0].Rows[i];
+                            DataRow dr = dsResult.Tables[0].Rows[i];
                             String uid = Convert.ToString(dr["Uid"]);
                             Boolean localUser = Convert.ToBoolean(dr["LocalUser"]);
                             Int32 direction = Convert.ToInt32(dr["Direction"]);
@@ -660,15 +660,15 @@ namespace MEDigest
 
             using (DataAdapter da = GetDataAdapter(sp))
             {
-                using (DataSet dsTest = new DataSet())
+                using (DataSet dsResult = new DataSet())
                 {
-                    da.Fill(dsTest);
+                    da.Fill(dsResult);
 
-                    if (dsTest.Tables[0].Rows.Count > 0)
+                    if (dsResult.Tables[0].Rows.Count > 0)
                     {
-                        for (Int32 i = 0; i < dsTest.Tables[0].Rows.Count; i++)
+                        for (Int32 i = 0; i < dsResult.Tables[0].Rows.Count; i++)
                         {
-                            DataRow dr = dsTest.Tables[0].Rows[i];
+                            DataRow dr = dsResult.Tables[0].Rows[i];
                             // As in the user path, only the last row's Total survives.
                             adminDigest.Totals.PROCESSED = Convert.ToInt32(dr["Total"]);
                         }
@@ -707,15 +707,15 @@ namespace MEDigest
 
             using (DataAdapter da = GetDataAdapter(sp))
             {
-                using (DataSet dsTest = new DataSet())
+                using (DataSet dsResult = new DataSet())
                 {
-                    da.Fill(dsTest);
+                    da.Fill(dsResult);
                     
-                    if (dsTest.Tables[0].Rows.Count > 0)
+                    if (dsResult.Tables[0].Rows.Count > 0)
                     {
-                        for (Int32 i = 0; i < dsTest.Tables[0].Rows.Count; i++)
+                        for (Int32 i = 0; i < dsResult.Tables[0].Rows.Count; i++)
                         {
-                            DataRow dr = dsTest.Tables[0].Rows[i];
+                            DataRow dr = dsResult.Tables[0].Rows[i];
                             
                             /*Total spam counted in Global section*/
                             totalSpam += Convert.ToInt32(dr["Total"]);
@@ -975,7 +975,7 @@ namespace MEDigest
             // Line breaks become spaces and tabs are removed, so the logged SQL is on one line.
             // Tabs are removed rather than replaced, so any tokens separated only by a tab are
             // joined.
-            cm.CommandText    =   query.ToString().Replace("\n", " ").Replace("\t", "").Replace("\r", " ").ToString();
+            cm.CommandText    =   query.ToString().Replace("\n", " ").Replace("\t", "").Replace("\r", " ");
             DbDataAdapter da  =   settingsManager.ConnectionFactory.CreateDataAdapter();
             da.SelectCommand  =   cm;
             Log.SaveToLog(String.Format("SQL Command text for DataAdapter: {0}", cm.CommandText));

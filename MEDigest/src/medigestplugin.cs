@@ -321,7 +321,7 @@ namespace MEDigest
 					            TIME_INTERVAL);
 
 				// Wait for the stop signal.
-				m_autoEvent.WaitOne(-1, false);
+				m_autoEvent.WaitOne(Timeout.Infinite, false);
 
 
 
@@ -362,7 +362,7 @@ namespace MEDigest
 
 			char[] buf = new char[1024];
 			int iLen = 0;
-			int p = 0;
+			int charsCopied = 0;
 			while ((iLen = reader.Read(buf, 0, 1024)) > 0)
 			{
 				sb.Length = 0;
@@ -377,13 +377,13 @@ namespace MEDigest
 				// printable ASCII.
 				writer.Write(buf, 0, iLen);	
 				
-				p += iLen;
+				charsCopied += iLen;
 			}
 
 			writer.Write("</DIGEST>");
 			writer.Flush();
 
-			return p;
+			return charsCopied;
 		}
 
 		/// <summary>
@@ -425,7 +425,7 @@ namespace MEDigest
 					medigestContext.srcWriter.Write(System.Runtime.InteropServices.Marshal.PtrToStringAnsi(adminData.xmlData));
 					medigestContext.srcWriter.Flush();
 
-					int len = PreprocessXML(medigestContext.srcBuf, medigestContext.dstBuf);
+					PreprocessXML(medigestContext.srcBuf, medigestContext.dstBuf);
 
 					Trace.WriteLine("Creating notification object ...", CATEGORY);
 
@@ -552,7 +552,7 @@ namespace MEDigest
 					{
 						Trace.WriteLine(String.Format("Email list retrieved: {0}", sEmailList), CATEGORY);
 
-						string [] v = sEmailList.Split(';');
+						string [] recipients = sEmailList.Split(';');
 
 						string sAdministrator	= m_config.GetAdministrator();
 
@@ -560,7 +560,7 @@ namespace MEDigest
 
 						StringBuilder sb = new StringBuilder();
 
-						foreach (string recipient in v)
+						foreach (string recipient in recipients)
 						{
 							if (recipient == null)
 								continue;
@@ -584,7 +584,7 @@ namespace MEDigest
 									medigestContext.srcWriter.Write(System.Runtime.InteropServices.Marshal.PtrToStringAnsi(userData.xmlData));
 									medigestContext.srcWriter.Flush();
 	
-									int len = PreprocessXML(medigestContext.srcBuf, medigestContext.dstBuf);
+									PreprocessXML(medigestContext.srcBuf, medigestContext.dstBuf);
 
 									Trace.WriteLine("Creating notification object ...", CATEGORY);
 
