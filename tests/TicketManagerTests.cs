@@ -116,8 +116,8 @@ namespace Tests
 		public void ClockTickRaisesTheTime()
 		{
 			Start();
-			tm.Fire("tickmanDal", "m_timer_Elapsed");
-			tm.Fire("tickmanDal", "m_timer_Elapsed");
+			tm.Fire("tickmanDal", "time_timer_Elapsed");
+			tm.Fire("tickmanDal", "time_timer_Elapsed");
 			Assert.Equal(2L, Scalar("SELECT tmtime FROM tmclock"));
 		}
 
@@ -232,7 +232,7 @@ namespace Tests
 			Assert.Equal(QSSRESULT.L_BUSY, tm.GetTMTime());
 			Task<string> add = Task.Run(() => AddTicket());
 			Task<bool> status = Task.Run(() => Status(ticket));
-			Task all = Task.WhenAll(add, status, Task.Run(() => tm.Fire("tickmanDal", "m_timer_Elapsed")));
+			Task all = Task.WhenAll(add, status, Task.Run(() => tm.Fire("tickmanDal", "time_timer_Elapsed")));
 			// Longer than the DAL's lock timeout: each call has had L_BUSY and waits for clearance.
 			Assert.NotSame(all, await Task.WhenAny(all, Task.Delay(3000)));
 			tm.ReleaseWriterLock();

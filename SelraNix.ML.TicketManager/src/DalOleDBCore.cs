@@ -95,9 +95,9 @@ namespace SelraNix.ML.TicketManager
 
             // Each of the four settings is required. A missing one returns FAILED before the
             // connection is opened or any timer is started.
-            if (dalProps.Contains("http://qss/dal/provider"))
+            if (dalProps.Contains(QssDalSchema.DALPROPID_PROVIDER))
             {
-                strProvider = (string)dalProps["http://qss/dal/provider"];
+                strProvider = (string)dalProps[QssDalSchema.DALPROPID_PROVIDER];
                 m_strProvider = strProvider;
             }
             else
@@ -105,9 +105,9 @@ namespace SelraNix.ML.TicketManager
                 return QSSRESULT.FAILED;
             }
 
-            if (dalProps.Contains("http://qss/dal/datasource"))
+            if (dalProps.Contains(QssDalSchema.DALPROPID_DATASOURCE))
             {
-                strDataPath = (string)dalProps["http://qss/dal/datasource"];
+                strDataPath = (string)dalProps[QssDalSchema.DALPROPID_DATASOURCE];
                 m_strDataSource = strDataPath;
             }
             else
@@ -115,18 +115,18 @@ namespace SelraNix.ML.TicketManager
                 return QSSRESULT.FAILED;
             }
 
-            if (dalProps.Contains("http://qss/dal/metadatadir"))
+            if (dalProps.Contains(QssDalSchema.DALPROPID_METADATADIR))
             {
-                strMetadataDir = (string)dalProps["http://qss/dal/metadatadir"];
+                strMetadataDir = (string)dalProps[QssDalSchema.DALPROPID_METADATADIR];
             }
             else
             {
                 return QSSRESULT.FAILED;
             }
 
-            if (dalProps.Contains("http://qss/dal/metadatalockfilename"))
+            if (dalProps.Contains(QssDalSchema.DALPROPID_METADATALOCKFILENAME))
             {
-                strLockFileName = (string)dalProps["http://qss/dal/metadatalockfilename"];
+                strLockFileName = (string)dalProps[QssDalSchema.DALPROPID_METADATALOCKFILENAME];
             }
             else
             {
@@ -170,7 +170,7 @@ namespace SelraNix.ML.TicketManager
             // This event is created here rather than in the constructor, so doTMTimeUpdate must
             // not run before initDalTicketMan.
             m_evtQssTimeUpdateInProgress = new ManualResetEvent(true);
-            time_timer.Elapsed += new ElapsedEventHandler(m_timer_Elapsed);
+            time_timer.Elapsed += new ElapsedEventHandler(time_timer_Elapsed);
             time_timer.Interval = nTimeInterval;
             time_timer.Enabled = true;
             time_timer.Start();
@@ -275,7 +275,7 @@ namespace SelraNix.ML.TicketManager
             // InvalidCastException while the reader lock is held; the lock is never released on
             // this path. The command is left undisposed for the caller to own.
             dataAdapter.SelectCommand = (OleDbCommand)command;
-            command.Connection = (OleDbConnection)m_connection;
+            command.Connection = m_connection;
 
             try
             {
@@ -354,7 +354,7 @@ namespace SelraNix.ML.TicketManager
             return QSSRESULT.OK;
         }
 
-        public QSSRESULT getDataSetTicketManagaer(out DataSet dsTicketManager)
+        public QSSRESULT getDataSetTicketManager(out DataSet dsTicketManager)
         {
             dsTicketManager = new DataSetTicketManager();
             return QSSRESULT.OK;
@@ -448,7 +448,7 @@ namespace SelraNix.ML.TicketManager
             ManualResetEvent[] evtArray = new ManualResetEvent[] {m_evtShutdown, new ManualResetEvent(false),
                                                                   new ManualResetEvent(false), new ManualResetEvent(false)};
             int evtCode = -1;
-            bool m_skipRollback = false;
+            bool skipRollback = false;
 
             AsynchCompactionJob asynchJob;
             Thread thread;
@@ -497,7 +497,7 @@ namespace SelraNix.ML.TicketManager
                             Trace.WriteLine("Opening fresh connection...FAILED!!!");
                             m_connection = null;
                         }
-                        m_skipRollback = true;
+                        skipRollback = true;
                         return;
                     }
 
@@ -520,7 +520,7 @@ namespace SelraNix.ML.TicketManager
                             Trace.WriteLine("Control thread waiting...Shutdown event received.");
                             // On shutdown nothing is reinstalled or reopened, because
                             // uninitDalTicketMan is about to close the DAL.
-                            m_skipRollback = true;
+                            skipRollback = true;
                             thread.Abort();
                             asynchJob.terminateRunningJob();
                             // After the abort, the control thread still waits for the job's own
@@ -572,7 +572,7 @@ namespace SelraNix.ML.TicketManager
                 }
                 finally
                 {
-                    if (!m_skipRollback && evtCode == 1)
+                    if (!skipRollback && evtCode == 1)
                     {
                         //This code creates a backup copy of the database, prior to installing the compacted database.
                         FileInfo fi = new FileInfo(fn);
@@ -620,7 +620,7 @@ namespace SelraNix.ML.TicketManager
                         }
                     }
                     /*outer rollback*/
-                    if (!m_skipRollback)
+                    if (!skipRollback)
                     {
                         // This runs for success and failure alike, so once compaction ends the DAL
                         // goes back to an open connection on whatever file now sits at fn.
@@ -724,7 +724,7 @@ namespace SelraNix.ML.TicketManager
             doDatabaseMaintenance(null);
         }
 
-        private void m_timer_Elapsed(object sender, ElapsedEventArgs e)
+        private void time_timer_Elapsed(object sender, ElapsedEventArgs e)
         {
             m_mcx.logDebugInfo("Time update...");
             doTMTimeUpdate();

@@ -127,8 +127,7 @@ namespace SelraNix.ML.TicketManager
             //stop timer
             ttlTimer.Enabled = false;
             ttlTimer.Stop();
-            QSSRESULT ret = tickmanDal.uninitDalTicketMan();
-            return ret;
+            return tickmanDal.uninitDalTicketMan();
         }
 
         public QSSRESULT addTicket(String itemid, long qsstime, out String ticketid, out String key)
@@ -156,7 +155,7 @@ namespace SelraNix.ML.TicketManager
 
             DataSet tmDset = null;
             QSSRESULT addret;
-            tickmanDal.getDataSetTicketManagaer(out tmDset);
+            tickmanDal.getDataSetTicketManager(out tmDset);
             DataTable tmDtable = tmDset.Tables[0];
             DataRow tmRow = tmDtable.NewRow();
 

@@ -60,7 +60,7 @@ namespace SelraNix.ML.TicketManager
             string DataDir = System.IO.Path.Combine(ProductPath, "data");
             string metaDBfilename = "ticketmgr.mdb";
             string metaDBlockfilename = "ticketmgr.ldb";
-            string fullMeataDBfilemane = System.IO.Path.Combine(DataDir, metaDBfilename);
+            string fullMetaDBfilename = System.IO.Path.Combine(DataDir, metaDBfilename);
             m_mcx.logDebugInfo("TicketManager::init starting...");
 
 
@@ -75,11 +75,11 @@ namespace SelraNix.ML.TicketManager
             }
 
             Hashtable tmDalCnfg = new Hashtable();
-            tmDalCnfg["http://qss/dal/provider"] = "Microsoft.Jet.OLEDB.4.0";
-            tmDalCnfg["http://qss/dal/metadatafilename"] = metaDBfilename;
-            tmDalCnfg["http://qss/dal/metadatalockfilename"] = metaDBlockfilename;
-            tmDalCnfg["http://qss/dal/metadatadir"] = DataDir;
-            tmDalCnfg["http://qss/dal/datasource"] = fullMeataDBfilemane;
+            tmDalCnfg[QssDalSchema.DALPROPID_PROVIDER] = "Microsoft.Jet.OLEDB.4.0";
+            tmDalCnfg[QssDalSchema.DALPROPID_METADATAFILENAME] = metaDBfilename;
+            tmDalCnfg[QssDalSchema.DALPROPID_METADATALOCKFILENAME] = metaDBlockfilename;
+            tmDalCnfg[QssDalSchema.DALPROPID_METADATADIR] = DataDir;
+            tmDalCnfg[QssDalSchema.DALPROPID_DATASOURCE] = fullMetaDBfilename;
 
             try
             {
@@ -161,7 +161,7 @@ namespace SelraNix.ML.TicketManager
                     _instance = new TicketManager();
                 }
             }
-            return (ITicketManager) _instance;
+            return _instance;
         }
     }
 }
