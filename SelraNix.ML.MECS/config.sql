@@ -57,7 +57,7 @@ CREATE TABLE ls_settings (id INTEGER PRIMARY KEY, listname TEXT, [domain] TEXT);
 CREATE TABLE plugingroups (id INTEGER PRIMARY KEY, enabled INTEGER);
 CREATE TABLE plugingroupmembership (pluginid INTEGER, plugingroupid INTEGER);
 
--- Public folder training (SelraNix.ML.AST.WdPFolders' CfgDB.cs): the WebDAV server and account (the password in the stored-password
+-- Public folder training (SelraNix.ML.AST.WdPFolders' ConfigDB.cs): the WebDAV server and account (the password in the stored-password
 -- encoding), the training switch (on when enabled and select_pf 3), the token files and the antispam lists.
 CREATE TABLE webdav_settings (url TEXT, username TEXT, [password] TEXT, [domain] TEXT);
 INSERT INTO webdav_settings VALUES ('http://127.0.0.1:8086/public/', '', '', '');

@@ -99,14 +99,14 @@ namespace SelraNix.ML.AST.WdPFolders
                     if (folderNames.Length == 7)
                     {
                         // see http://www.ietf.org/rfc/rfc2518.txt 5.2 URIs
-                        char[] VALIDNAMECHARACTERS = new char[] { '/', '\\', ':', '?', '%', '|', '<', '>', '"', '*' };
+                        char[] invalidNameCharacters = new char[] { '/', '\\', ':', '?', '%', '|', '<', '>', '"', '*' };
                         // All seven names are checked before any is assigned, so one empty or
                         // illegal name throws and keeps all defaults.
                         for( int i =0; i < folderNames.Length; i++)
                         {
                             String fname = folderNames[i];
                             if (fname.Trim() == "") throw new Exception("Empty Folder Name");
-                            if(fname.IndexOfAny(VALIDNAMECHARACTERS) > -1 ) throw new Exception("Illegal Character in Folder Name");
+                            if(fname.IndexOfAny(invalidNameCharacters) > -1 ) throw new Exception("Illegal Character in Folder Name");
                         }
 
                         // Readonly fields can still be assigned here because this is the
@@ -222,8 +222,7 @@ namespace SelraNix.ML.AST.WdPFolders
                 {
                     // Written to disk before disposal so tokens learned since the last
                     // config-timer flush are kept.
-                    bool bflush = libspam.flush();
-                    if (!bflush)  error("Bayesian FLUSH failed");
+                    if (!libspam.flush())  error("Bayesian FLUSH failed");
                     libspam.Dispose();
                 }
             }
@@ -460,15 +459,13 @@ namespace SelraNix.ML.AST.WdPFolders
             MailEssentials.ControlLists.GWL.CGWL_DBHandler wlDB = new MailEssentials.ControlLists.CDBFactory(MailEssentials.ControlLists.SetupType.Database).GetGlobalWhitelistDB();
             // A failed Init is only logged; processing continues and AddOrUpdate calls go to the
             // handler as it stands.
-            bool wlinit = wlDB.Init(controlListsDBPath);
-            if (wlinit)
+            if (wlDB.Init(controlListsDBPath))
                 debug("Successfully Initialized Global Whitelist");
             else
                 error("Failed to Initialized Global Whitelist");
 
             MailEssentials.ControlLists.GBL.CGBL_DBHandler blDB = new MailEssentials.ControlLists.CDBFactory(MailEssentials.ControlLists.SetupType.Database).GetGlobalBlacklistDB();
-            bool blinit = blDB.Init(controlListsDBPath);
-            if (blinit)
+            if (blDB.Init(controlListsDBPath))
                 debug("Successfully Initialized Global Blacklist");
             else
                 error("Failed to Initialized Global Blacklist");
@@ -648,7 +645,7 @@ namespace SelraNix.ML.AST.WdPFolders
                     String name = disp[i].InnerText;
                     String contenttype = ctype[i].InnerText.ToLowerInvariant();
                     String outlookmessageclass = outlookClass[i].InnerText.ToLowerInvariant();
-                    String href2 = href[i].InnerText;
+                    String uri = href[i].InnerText;
                     debug("Checking email with subject [" + subj[i].InnerText + "]");
                     if (contenttype.Contains("multipart/report") || outlookmessageclass.Contains("report.ipm.note.ndr"))
                     {
@@ -695,7 +692,7 @@ namespace SelraNix.ML.AST.WdPFolders
                         {
                             // A failed download is only logged; the stream may then be empty and
                             // the length check below skips training.
-                            webdav.getEmailFrom(href2, ref stream);
+                            webdav.getEmailFrom(uri, ref stream);
                             debug("Download email ok");
                         }
                         catch (Exception _e)
@@ -763,7 +760,7 @@ namespace SelraNix.ML.AST.WdPFolders
                     // Now move the item to the processed folder
                     try
                     {
-                        moveitem(foldername, href2);
+                        moveitem(foldername, uri);
                     }
                     catch (Exception)
                     {
@@ -794,7 +791,7 @@ namespace SelraNix.ML.AST.WdPFolders
                 String uuidstr = Guid.NewGuid().ToString();
                 
                 // now move it
-                String destfoldername = uuidstr + ".eml";
+                String destfilename = uuidstr + ".eml";
                 // The format string puts no separator between RootURI and the root folder name, so
                 // it relies on WebDAV.formatURL or RootURI supplying it.
                 String destpath = WebDAV.formatURL(String.Format("{0}{1}/{2}/{3}/{4}",
@@ -802,7 +799,7 @@ namespace SelraNix.ML.AST.WdPFolders
                                                        FNameAntiSpam,
                                                        foldername,
                                                        FNameProcessed,
-                                                       destfoldername));
+                                                       destfilename));
 
                 try
                 {
@@ -943,8 +940,7 @@ namespace SelraNix.ML.AST.WdPFolders
                     {
                         // Assumes libspam was created by an earlier enabled subInit; an exception
                         // here is only logged.
-                        bool bflush = libspam.flush();
-                        if (!bflush) error("Bayesian FLUSH Failed");
+                        if (!libspam.flush()) error("Bayesian FLUSH Failed");
 
                     }
                     catch(Exception _eB)

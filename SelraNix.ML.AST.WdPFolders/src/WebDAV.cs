@@ -94,7 +94,7 @@ namespace SelraNix.ML.AST.WdPFolders
 			newStream.Close();
 
 			// Get the response and create the XML document
-			WebResponse myResponse = (HttpWebResponse) myRequest.GetResponse();
+			WebResponse myResponse = myRequest.GetResponse();
 			Stream stmResponse = myResponse.GetResponseStream();
 			
 			resultDocument = new XmlDocument();

@@ -102,25 +102,25 @@ namespace SelraNix.ML.AST.WdPFolders
 		/// Returns false for entries containing '*', for entries already present, and when no row
 		/// is inserted.
 		/// </summary>
-		public bool addWhitelist(string url, int type)
+		public bool addWhitelist(string entry, int type)
 		{
-			if( url.IndexOf('*') >= 0 )
+			if( entry.IndexOf('*') >= 0 )
 				return false;
-			if( checkList("antispam2_whitelist",url) )
+			if( checkList("antispam2_whitelist",entry) )
 				return false;
-			return addList("antispam2_whitelist",url,type);
+			return addList("antispam2_whitelist",entry,type);
 		}
 
-		public bool addBlacklist(string url, int type)
+		public bool addBlacklist(string entry, int type)
 		{
-			if( url.IndexOf('*') >= 0 )
+			if( entry.IndexOf('*') >= 0 )
 				return false;
-			if( checkList("antispam2_blacklist",url) )
+			if( checkList("antispam2_blacklist",entry) )
 				return false;
-			return addList("antispam2_blacklist",url,type);
+			return addList("antispam2_blacklist",entry,type);
 		}
 
-		private bool addList(string tablename, string url, int type)
+		private bool addList(string tablename, string entry, int type)
 		{
 			OleDbConnection connection = new OleDbConnection(connectionstring);
 			OleDbCommand cmd = new OleDbCommand();
@@ -128,7 +128,7 @@ namespace SelraNix.ML.AST.WdPFolders
 			// The table name is concatenated into the SQL. Only the two fixed list names are
 			// passed here, and the values are bound as positional parameters.
 			cmd.CommandText = "INSERT INTO " + tablename + " (entry, type, description) VALUES (?, ?, ?);";
-			OleDbParameter p1 = new OleDbParameter("entry", url);
+			OleDbParameter p1 = new OleDbParameter("entry", entry);
 			OleDbParameter p2 = new OleDbParameter("type", type);
 			OleDbParameter p3 = new OleDbParameter("description", string.Empty);
 			cmd.Parameters.Add(p1);
@@ -152,13 +152,13 @@ namespace SelraNix.ML.AST.WdPFolders
 			return false;
 		}
 
-		private bool checkList(string tablename, string url)
+		private bool checkList(string tablename, string entry)
 		{
 			OleDbConnection connection = new OleDbConnection(connectionstring);
 			OleDbCommand cmd = new OleDbCommand();
 			cmd.Connection = connection;
 			cmd.CommandText = "SELECT entry FROM " + tablename + " WHERE entry=?;";
-			OleDbParameter p1 = new OleDbParameter("entry", url);
+			OleDbParameter p1 = new OleDbParameter("entry", entry);
 			cmd.Parameters.Add(p1);
 			object result;
 			try
@@ -176,7 +176,7 @@ namespace SelraNix.ML.AST.WdPFolders
 			// string match. An entry equal only by case gives false, so it can be added again.
 			if( result == null || result == System.DBNull.Value )
 				return false;
-			else if( result.ToString() == url )
+			else if( result.ToString() == entry )
 				return true;
 			return false;
 		}
