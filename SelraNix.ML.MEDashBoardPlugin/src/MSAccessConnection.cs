@@ -16,9 +16,9 @@ namespace SelraNix.ML.MEDashBoardPlugin {
         // open connection
         public MSAccessConnection(IConfiguration cfg, out string mdbpath) {
             mdbpath =cfg.GetDLEDBPath(1);
-            String sProvider="Provider=Microsoft.Jet.OLEDB.4.0; Data Source=" + mdbpath;
+            String connectionString="Provider=Microsoft.Jet.OLEDB.4.0; Data Source=" + mdbpath;
 
-            connection = new OleDbConnection(sProvider);
+            connection = new OleDbConnection(connectionString);
             connection.Open();
         }
         // close when finalized
@@ -169,13 +169,13 @@ namespace SelraNix.ML.MEDashBoardPlugin {
             dataCommand.Connection = connection;
             dataCommand.CommandText = "SELECT date FROM log_in WHERE date >= ?";
             dataCommand.Parameters.Add("@date", OleDbType.Date).Value = refDate;
-            ArrayList arr = new ArrayList();
+            ArrayList dates = new ArrayList();
             lock (m_lockableObject)
             {
                 OleDbDataReader reader = dataCommand.ExecuteReader();
                 while (reader.Read())
                 {
-                    arr.Add(reader.GetDateTime(0));
+                    dates.Add(reader.GetDateTime(0));
                 }
                 reader.Close();
                 // The first reader is closed before the same command runs again on the shared
@@ -184,7 +184,7 @@ namespace SelraNix.ML.MEDashBoardPlugin {
                 reader = dataCommand.ExecuteReader();
                 while (reader.Read())
                 {
-                    arr.Add(reader.GetDateTime(0));
+                    dates.Add(reader.GetDateTime(0));
                 }
                 reader.Close();
             }
@@ -196,9 +196,9 @@ namespace SelraNix.ML.MEDashBoardPlugin {
                     for (int i = 0; i < countArray.Length; ++i) {
                         countArray[i] = 0;
                     }
-                    foreach (DateTime dt in arr) {
+                    foreach (DateTime dt in dates) {
                         // Hour is 0..23, which fits the 24 slots exactly.
-                        countArray[(int)dt.Hour]++;
+                        countArray[dt.Hour]++;
                     }
                     break;
                 case FilterDurationType.Week:
@@ -206,7 +206,7 @@ namespace SelraNix.ML.MEDashBoardPlugin {
                     for(int i=0;i<countArray.Length;++i) {
                         countArray[i] =0;
                     }
-                    foreach(DateTime dt in arr) {
+                    foreach(DateTime dt in dates) {
                         // DayOfWeek runs from 0 for Sunday to 6 for Saturday. Slot 0 lines up with
                         // the Sunday where refDate starts.
                         countArray[(int)dt.DayOfWeek]++;
@@ -217,7 +217,7 @@ namespace SelraNix.ML.MEDashBoardPlugin {
                     for(int i=0;i<countArray.Length;++i) {
                         countArray[i] =0 ;
                     }
-                    foreach(DateTime dt in arr) {
+                    foreach(DateTime dt in dates) {
                         // Day is 1..31, so Day - 1 indexes slots 0..30. 31 slots cover the longest
                         // month, and slots past the month's end stay 0.
                         countArray[dt.Day-1]++;
@@ -247,13 +247,13 @@ namespace SelraNix.ML.MEDashBoardPlugin {
             dataCommand.Connection = connection;
             dataCommand.CommandText = "SELECT date FROM log_out WHERE date >= ?";
             dataCommand.Parameters.Add("@date", OleDbType.Date).Value = refDate;
-            ArrayList arr = new ArrayList();
+            ArrayList dates = new ArrayList();
             lock (m_lockableObject)
             {
                 OleDbDataReader reader = dataCommand.ExecuteReader();
                 while (reader.Read())
                 {
-                    arr.Add(reader.GetDateTime(0));
+                    dates.Add(reader.GetDateTime(0));
                 }
                 reader.Close();
             }
@@ -264,8 +264,8 @@ namespace SelraNix.ML.MEDashBoardPlugin {
                     for (int i = 0; i < countArray.Length; ++i) {
                         countArray[i] = 0;
                     }
-                    foreach (DateTime dt in arr) {
-                        countArray[(int)dt.Hour]++;
+                    foreach (DateTime dt in dates) {
+                        countArray[dt.Hour]++;
                     }
                     break;
                 case FilterDurationType.Week:
@@ -273,7 +273,7 @@ namespace SelraNix.ML.MEDashBoardPlugin {
                     for (int i = 0; i < countArray.Length; ++i) {
                         countArray[i] = 0;
                     }
-                    foreach (DateTime dt in arr) {
+                    foreach (DateTime dt in dates) {
                         countArray[(int)dt.DayOfWeek]++;
                     }
                     break;
@@ -282,7 +282,7 @@ namespace SelraNix.ML.MEDashBoardPlugin {
                     for (int i = 0; i < countArray.Length; ++i) {
                         countArray[i] = 0;
                     }
-                    foreach (DateTime dt in arr) {
+                    foreach (DateTime dt in dates) {
                         countArray[dt.Day - 1]++;
                     }
                     break;
@@ -310,13 +310,13 @@ namespace SelraNix.ML.MEDashBoardPlugin {
             dataCommand.Connection = connection;
             dataCommand.CommandText = "SELECT date FROM log_as WHERE date >= ? AND module_id <> 9";
             dataCommand.Parameters.Add("@date", OleDbType.Date).Value = refDate;
-            ArrayList arr = new ArrayList();
+            ArrayList dates = new ArrayList();
             lock (m_lockableObject)
             {
                 OleDbDataReader reader = dataCommand.ExecuteReader();
                 while (reader.Read())
                 {
-                    arr.Add(reader.GetDateTime(0));
+                    dates.Add(reader.GetDateTime(0));
                 }
                 reader.Close();
             }
@@ -327,8 +327,8 @@ namespace SelraNix.ML.MEDashBoardPlugin {
                     for (int i = 0; i < countArray.Length; ++i) {
                         countArray[i] = 0;
                     }
-                    foreach (DateTime dt in arr) {
-                        countArray[(int)dt.Hour]++;
+                    foreach (DateTime dt in dates) {
+                        countArray[dt.Hour]++;
                     }
                     break;
                 case FilterDurationType.Week:
@@ -336,7 +336,7 @@ namespace SelraNix.ML.MEDashBoardPlugin {
                     for (int i = 0; i < countArray.Length; ++i) {
                         countArray[i] = 0;
                     }
-                    foreach (DateTime dt in arr) {
+                    foreach (DateTime dt in dates) {
                         countArray[(int)dt.DayOfWeek]++;
                     }
                     break;
@@ -345,7 +345,7 @@ namespace SelraNix.ML.MEDashBoardPlugin {
                     for (int i = 0; i < countArray.Length; ++i) {
                         countArray[i] = 0;
                     }
-                    foreach (DateTime dt in arr) {
+                    foreach (DateTime dt in dates) {
                         countArray[dt.Day - 1]++;
                     }
                     break;

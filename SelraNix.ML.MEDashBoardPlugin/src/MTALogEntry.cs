@@ -330,9 +330,7 @@ namespace SelraNix.ML.MEDashBoardPlugin
                     return Guid.Empty;
                 }
 
-                Guid g = new Guid(values[1]);
-
-                return g;
+                return new Guid(values[1]);
             }
             else
             {

@@ -156,8 +156,8 @@ namespace SelraNix.ML.MEDashBoardPlugin
                         {
                             try
                             {
-                                MTALogEntry l = new MTALogEntry(szTransaction);
-                                log_entries_list.Add(l);
+                                MTALogEntry entry = new MTALogEntry(szTransaction);
+                                log_entries_list.Add(entry);
                                 log_entries_list.Sort();
                             }
                             catch (Exception e)

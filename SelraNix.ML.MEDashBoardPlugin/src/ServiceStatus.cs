@@ -9,10 +9,10 @@ namespace SelraNix.ML.MEDashBoardPlugin
         private string ServiceStatusString;
         private ServiceControllerStatus servicecontrollerstatus;
 
-        public ServiceStatus(string s, ServiceControllerStatus stat)
+        public ServiceStatus(string statusText, ServiceControllerStatus status)
         {
-            ServiceStatusString = s;
-            servicecontrollerstatus = stat;
+            ServiceStatusString = statusText;
+            servicecontrollerstatus = status;
         }
 
         public string GetServiceStatusString() 

@@ -15,14 +15,14 @@ namespace SelraNix.ML.MEDashBoardPlugin
             String szDec = "";
             while (iData < szEncData.Length)
             {
-                iA = ((((int)szEncData[iData++])) - 33) & ((int)0x03);
+                iA = (szEncData[iData++] - 33) & 0x03;
 
                 if (iData == szEncData.Length) break;
 
-                iB = ((((int)szEncData[iData++]))) - 33;
+                iB = szEncData[iData++] - 33;
 
-                if (iA == (int)0x03) iA = (int)0x02;
-                bCh = (Byte)(iA * ((int)90) + iB);
+                if (iA == 0x03) iA = 0x02;
+                bCh = (Byte)(iA * 90 + iB);
 
                 if (szKey.Length > 0)
                 {
@@ -58,16 +58,16 @@ namespace SelraNix.ML.MEDashBoardPlugin
                     if (iKey == szKey.Length) iKey = 0;
                 }
 
-                iA = (Byte)bCh / ((int)90);
-                iB = (Byte)bCh % ((int)90);
+                iA = bCh / 90;
+                iB = bCh % 90;
                 System.Random r = new Random();
 
-                iC = (Byte)(r.Next(32767) % ((int)90));
-                iC &= (int)(~((int)0x03));
+                iC = (Byte)(r.Next(32767) % 90);
+                iC &= ~0x03;
                 iC |= iA;
-                if (iA == (int)0x02)
+                if (iA == 0x02)
                 {
-                    iC |= r.Next(32767) % ((int)0x02);
+                    iC |= r.Next(32767) % 0x02;
                 }
 
                 szEnc += (Char)((Byte)iC + 33);

@@ -82,8 +82,8 @@ namespace SelraNix.ML.MEDashBoardPlugin
 			}
 			try
 			{
-				string mtalogfilename=m_LogsFilePath+Path.DirectorySeparatorChar+"GFIMON"+Path.DirectorySeparatorChar+"Popstru.log";
-				p2elog=new P2ELogReader(mtalogfilename);
+				string p2elogfilename=m_LogsFilePath+Path.DirectorySeparatorChar+"GFIMON"+Path.DirectorySeparatorChar+"Popstru.log";
+				p2elog=new P2ELogReader(p2elogfilename);
 			}
 			catch(Exception exx)
 			{
@@ -247,21 +247,21 @@ namespace SelraNix.ML.MEDashBoardPlugin
 				m_dbconnection.Close();
 		}
 		
-		string get_service_status_localized_string(ServiceControllerStatus i)
+		string get_service_status_localized_string(ServiceControllerStatus status)
 		{
-			if(i==ServiceControllerStatus.ContinuePending)
+			if(status==ServiceControllerStatus.ContinuePending)
 				return MEDashBoardPlugin.CONTINUEPENDING;
-			if(i==ServiceControllerStatus.Paused)
+			if(status==ServiceControllerStatus.Paused)
 				return MEDashBoardPlugin.PAUSED;
-			if(i==ServiceControllerStatus.PausePending)
+			if(status==ServiceControllerStatus.PausePending)
 				return MEDashBoardPlugin.PAUSEPENDING;
-			if(i==ServiceControllerStatus.Running)
+			if(status==ServiceControllerStatus.Running)
 				return MEDashBoardPlugin.RUNNING;
-			if(i==ServiceControllerStatus.StartPending)
+			if(status==ServiceControllerStatus.StartPending)
 				return MEDashBoardPlugin.STARTPENDING;
-			if(i==ServiceControllerStatus.Stopped)
+			if(status==ServiceControllerStatus.Stopped)
 				return MEDashBoardPlugin.STOPPED;
-			if(i==ServiceControllerStatus.StopPending)
+			if(status==ServiceControllerStatus.StopPending)
 				return MEDashBoardPlugin.STOPPENDING;
 
 			return "";
